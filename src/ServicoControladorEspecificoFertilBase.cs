@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Solribex.Dominio.Modelo.Estrutura;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
@@ -466,7 +465,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
     /// Returns null when no polygon within quantidadeMaxima neighbours and distanciaMaxima contains
     /// the position.
     /// </summary>
-    protected ShapePoligono? MapaTaxaVariadaObter(in Position2D posicao, int quantidadeMaxima, Mathematics.Model.Dimensions.Length.Metre distanciaMaxima)
+    protected ShapePoligono? MapaTaxaVariadaObter(Position2D posicao, int quantidadeMaxima, Mathematics.Model.Dimensions.Length.Metre distanciaMaxima)
         => PolygonosListKdTree
             .NearestNeighbours(in posicao.Value, quantidadeMaxima, distanciaMaxima.Value)
             .Select(x => x.Value)

@@ -16,9 +16,7 @@ using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloEpoca.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes.Simulados;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Indicadores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Sensores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposAplicacao;

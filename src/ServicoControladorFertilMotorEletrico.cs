@@ -81,7 +81,14 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
     /// </summary>
     float totalTimeSecondAlarmeResumido = 20;
 
-    public ServicoControladorFertilMotorEletrico(Bus bus, Maquina.Controladores.Modelo.AgregadoControladores.ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : base(bus, new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, 4), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
+    public ServicoControladorFertilMotorEletrico(Bus bus, Maquina.Controladores.Modelo.AgregadoControladores.ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : this(bus, servicoControlador, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido, 4)
+    {
+    }
+
+    /// <summary>
+    /// For the electric-motor variants, which differ in controller type.
+    /// </summary>
+    protected ServicoControladorFertilMotorEletrico(Bus bus, Maquina.Controladores.Modelo.AgregadoControladores.ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido, byte tipoControlador) : base(bus, new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, tipoControlador), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
     {
         this.bus = bus;
         this.servicoControlador = servicoControlador;

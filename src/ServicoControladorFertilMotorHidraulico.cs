@@ -1,8 +1,6 @@
 using Solribex.Dominio.Mensagens.ModuloCapacidade.Dados;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Framework.Modelo;
-using Solribex.Mathematics.Infraestrutura.Geography;
-using Solribex.Mathematics.Infraestrutura.Geometry.DoublePrecision;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Mathematics.Model.Dimensions.Speed;
 using Solribex.Mathematics.Model.Dimensions.Time;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using Solribex.Framework.Aplicacao;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Dominio.Modelo.Estrutura;
 using Solribex.Dominio.Mensagens.ModuloCapacidade.Dados;
 using Solribex.Framework.Modelo;
 using Solribex.Mathematics.Model.Dimensions.Length;

@@ -1,4 +1,3 @@
-using Solribex.Dominio.Modelo.Estrutura;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Framework.Modelo;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
