@@ -31,9 +31,10 @@ public sealed class ServicoControladorEspecificoFertilFabrica : ServicoControlad
     private readonly ServicoControladorFertilMotorHidraulico servicoControladorFertilMotorHidraulico;
     private readonly ServicoControladorFertilMotorHidraulicoDoisProdutos servicoControladorFertilMotorHidraulicoDoisProdutos;
     private readonly ServicoControladorFertilMotorHidraulicoTresProdutos servicoControladorFertilMotorHidraulicoTresProdutos;
+    private readonly ServicoControladorFertilSimulado servicoControladorFertilSimulado;
 
     /// <summary>
-    /// All seven implementations are required, even those a given command never routes to, because
+    /// All eight implementations are required, even those a given command never routes to, because
     /// each one is shared across Criar and the command methods.
     /// </summary>
     public ServicoControladorEspecificoFertilFabrica(
@@ -43,7 +44,8 @@ public sealed class ServicoControladorEspecificoFertilFabrica : ServicoControlad
         ServicoControladorFertilMotorEletricoTaxaFixa servicoControladorFertilMotorEletricoTaxaFixa,
         ServicoControladorFertilMotorHidraulico servicoControladorFertilMotorHidraulico,
         ServicoControladorFertilMotorHidraulicoDoisProdutos servicoControladorFertilMotorHidraulicoDoisProdutos,
-        ServicoControladorFertilMotorHidraulicoTresProdutos servicoControladorFertilMotorHidraulicoTresProdutos)
+        ServicoControladorFertilMotorHidraulicoTresProdutos servicoControladorFertilMotorHidraulicoTresProdutos,
+        ServicoControladorFertilSimulado servicoControladorFertilSimulado)
     {
         this.servicoControladorFertilNenhum = servicoControladorFertilNenhum;
         this.servicoControladorFertilIsoBus = servicoControladorFertilIsoBus;
@@ -52,6 +54,7 @@ public sealed class ServicoControladorEspecificoFertilFabrica : ServicoControlad
         this.servicoControladorFertilMotorHidraulico = servicoControladorFertilMotorHidraulico;
         this.servicoControladorFertilMotorHidraulicoDoisProdutos = servicoControladorFertilMotorHidraulicoDoisProdutos;
         this.servicoControladorFertilMotorHidraulicoTresProdutos = servicoControladorFertilMotorHidraulicoTresProdutos;
+        this.servicoControladorFertilSimulado = servicoControladorFertilSimulado;
     }
 
     public ServicoControladorEspecifico<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil,
@@ -75,6 +78,7 @@ public sealed class ServicoControladorEspecificoFertilFabrica : ServicoControlad
                 IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa => servicoControladorFertilMotorEletrico,
                 IdentidadeTipoControladorFertil.MotorEletricoComTaxaFixa =>
                     servicoControladorFertilMotorEletricoTaxaFixa,
+                IdentidadeTipoControladorFertil.SimuladoraOperacao => servicoControladorFertilSimulado,
                 IdentidadeTipoControladorFertil.PlacaIsoBus => servicoControladorFertilIsoBus,
                 _ => null
             };

@@ -716,6 +716,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 if (consultaDispositivoControlando.TryGetValue(out var newDispositivoControlando, out var _))
                 {
                     controlador.DispositivoControlando.Parametros.SubstituirValores([.. newDispositivoControlando.Parametros.ListarParametros()]);
+                    await TaskAlterarConfiguracaoControladorMotor(controlador.DispositivoControlando).NoSync();
                 }
             }
         }

@@ -69,6 +69,8 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
         disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(new TransientEventMessageHandler<StatusControladorMotorAlterado>(EventoStatusControladorMotorAlterado)));
         disposableContainer.Add(bus.RegisterEventHandler<DispositivoControlandoAlterado>(new TransientEventMessageHandler<DispositivoControlandoAlterado>(EventoDispositivoControlandoAlterado)));
+        disposableContainer.Add(bus.RegisterEventHandler<StatusSensorProfundidadeAlterado>(new TransientEventMessageHandler<StatusSensorProfundidadeAlterado>(EventoStatusSensorProfundidadeAlterado)));
+        disposableContainer.Add(bus.RegisterEventHandler<StatusSensorAduboAlterado>(new TransientEventMessageHandler<StatusSensorAduboAlterado>(EventoStatusSensorAduboAlterado)));
 
         // Drops the handlers from an earlier initialisation, so events are not handled twice when
         // Inicializado runs again.
@@ -485,6 +487,8 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
             var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1!.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP1.HasValue ? controlador.Sensores.NivelAtualDoTanqueP1!.Value.Value : 0);
 
+            await TaskGerarAlarmeResumido(controlador, cancellationToken, capacidadeTanque, notification.StatusControladorMotor.RotacoesPorMinuto).NoSync();
+
             controlador.Sensores.DoseTeoricaUm = controlador.Comando.Comando.DoseProduto1;
 
             // Real dose and error are skipped at zero speed, because the formula divides by speed.
@@ -641,6 +645,9 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
         if (controlador == null)
             return;
+
+        if (notification.IdentidadeComponente == controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
+            await TaskGerarAlarmeResumido(controlador, cancellationToken, sensorDeProfundidade: notification.StatusSensorProfundidade.Valor).NoSync();
     }
 
     private async Task EventoStatusSensorAduboAlterado(StatusSensorAduboAlterado notification, CancellationToken cancellationToken)

@@ -290,26 +290,22 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             var doseTeoricaP1 = controlador.Sensores.DoseTeoricaUm ?? 0;
             var doseTeoricaP2 = controlador.Sensores.DoseTeoricaDois ?? 0;
 
-            float rpmMotorP1 = 0;
-            float rpmMotorP2 = 0;
-
             // The command dose is stored as the theoretical dose here, and the dose-error
             // calculations in the motor status handler divide by it.
             controlador.Sensores.DoseTeoricaUm = controlador.Comando.Comando.DoseProduto1;
             controlador.Sensores.DoseTeoricaDois = controlador.Comando.Comando.DoseProduto2;
 
-            // Zero rpm is forced only when no device-wide calibration for product 1 exists and at
-            // least one section also lacks it; otherwise every section is computed even when
-            // switched off.
+            // Zero rpm is forced when no device-wide calibration for product 1 exists and at least
+            // one section also lacks it.
             bool setRpmToZero = controlador.DispositivoControlando.Secoes.Any(x => x.Parametros.CalibracaoProdutoUm is null or 0) && (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0);
 
             for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
             {
                 var dispositivoControlandoSecoes = controlador.DispositivoControlando.Secoes[i];
-                // When this branch is skipped, rpmMotorP1 and rpmMotorP2 keep the values of the
-                // previous section, or stay 0 if no earlier section was computed, and those values
-                // are still sent to this section's motors below.
-                if (controlador.Secoes[i].Status || !setRpmToZero)
+                // A section that is switched off, or the zero-calibration case, is sent 0.
+                float rpmMotorP1 = 0;
+                float rpmMotorP2 = 0;
+                if (controlador.Secoes[i].Status && !setRpmToZero)
                 {
                     // A device-wide calibration overrides the section one; the section value is
                     // read with .Value, so it must be set whenever the device value is null or 0.
@@ -399,9 +395,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     controlador.Secoes[i].Sensores.ErroDaDoseUm = ((controlador.Secoes[i].Sensores.DoseRealUm - controlador.Secoes[i].Sensores.DoseTeoricaUm) / controlador.Secoes[i].Sensores.DoseTeoricaUm) * 100;
 
                     // A NaN error, for example from a theoretical dose of 0 giving 0/0, raises no
-                    // alarm; any value that differs from the configured deviation in either
-                    // direction passes this test.
-                    if (controlador.Secoes[i].Sensores.ErroDaDoseUm is not (float.NaN) && (controlador.Secoes[i].Sensores.ErroDaDoseUm > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio || controlador.Secoes[i].Sensores.ErroDaDoseUm < controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio))
+                    // alarm; an error beyond the configured deviation in either direction does.
+                    if (controlador.Secoes[i].Sensores.ErroDaDoseUm is not (float.NaN) && (controlador.Secoes[i].Sensores.ErroDaDoseUm > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio || controlador.Secoes[i].Sensores.ErroDaDoseUm < -controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio))
                     {
                         await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.DoseRealAcimadoErrodaDose, controlador.Secoes[i].Sensores.DoseRealUm.Value, (byte)i, controlador, false, cancellationToken);
                     }
@@ -426,8 +421,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 var quantidadeDeVoltas = notification.StatusControladorMotor.TotalDeVoltas;
                 controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto2 += quantidadeDeVoltas * controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois;
 
-                // The product 2 tank check reads the product 1 tank level.
-                var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP1?.Value ?? 0);
+                var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP2?.Value ?? 0);
                 if (capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2.Value.Value * 0.1f)
                 {
                     await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP2, capacidadeTanque, 0, controlador, false, cancellationToken);
@@ -451,7 +445,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     controlador.Secoes[i].Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                     controlador.Secoes[i].Sensores.ErroDaDoseDois = ((controlador.Secoes[i].Sensores.DoseRealDois - controlador.Secoes[i].Sensores.DoseTeoricaDois) / controlador.Secoes[i].Sensores.DoseTeoricaDois) * 100;
 
-                    if (controlador.Secoes[i].Sensores.ErroDaDoseDois is not (float.NaN) && (controlador.Secoes[i].Sensores.ErroDaDoseDois > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio || controlador.Secoes[i].Sensores.ErroDaDoseDois < controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio))
+                    if (controlador.Secoes[i].Sensores.ErroDaDoseDois is not (float.NaN) && (controlador.Secoes[i].Sensores.ErroDaDoseDois > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio || controlador.Secoes[i].Sensores.ErroDaDoseDois < -controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio))
                     {
                         await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.DoseRealAcimadoErrodaDose, controlador.Secoes[i].Sensores.DoseRealDois.Value, (byte)i, controlador, false, cancellationToken);
                     }

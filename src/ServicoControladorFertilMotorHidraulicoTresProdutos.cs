@@ -588,7 +588,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
                 if (!controlador.Secoes[i].Sensores.ErroDaDoseTres.Equals(float.NaN) &&
                     (controlador.Secoes[i].Sensores.ErroDaDoseTres > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseTres?.Desvio ||
-                    controlador.Secoes[i].Sensores.ErroDaDoseTres < controlador.DispositivoAplicando.MetasSensor.ErroDaDoseTres?.Desvio))
+                    controlador.Secoes[i].Sensores.ErroDaDoseTres < -controlador.DispositivoAplicando.MetasSensor.ErroDaDoseTres?.Desvio))
                 {
                     await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.DoseRealAcimadoErrodaDose, controlador.Secoes[i].Sensores.DoseRealTres.Value, (byte)i, controlador, false, cancellationToken).NoSync();
                 }
@@ -616,7 +616,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
                 if (!controlador.Secoes[i].Sensores.ErroDaDoseDois.Equals(float.NaN) &&
                     (controlador.Secoes[i].Sensores.ErroDaDoseDois > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio ||
-                    controlador.Secoes[i].Sensores.ErroDaDoseDois < controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio))
+                    controlador.Secoes[i].Sensores.ErroDaDoseDois < -controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio))
                 {
                     await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.DoseRealAcimadoErrodaDose, controlador.Secoes[i].Sensores.DoseRealDois.Value, (byte)i, controlador, false, cancellationToken).NoSync();
                 }
@@ -644,7 +644,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
                 if (!controlador.Secoes[i].Sensores.ErroDaDoseUm.Equals(float.NaN) && 
                     (controlador.Secoes[i].Sensores.ErroDaDoseUm > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio ||
-                    controlador.Secoes[i].Sensores.ErroDaDoseUm < controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio))
+                    controlador.Secoes[i].Sensores.ErroDaDoseUm < -controlador.DispositivoAplicando.MetasSensor.ErroDaDoseUm?.Desvio))
                 {
                     await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.DoseRealAcimadoErrodaDose, controlador.Secoes[i].Sensores.DoseRealUm.Value, (byte)i, controlador, false, cancellationToken).NoSync();
                 }

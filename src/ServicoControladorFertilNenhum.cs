@@ -56,7 +56,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil,
                 ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil>
             servicoApontamentoAlarmeResumido) : base(bus,
-        new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, (byte) 1),
+        new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, (byte) 0),
         servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
     {
         this.bus = bus;
@@ -77,11 +77,13 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         // Only controllers of this controller type are taken over. Others are left to their own
         // services.
         if (IdentidadeTipoControlador != ctrl.DispositivoControlando.Identidade.IdentidadeTipoControlador) return;
-        identidade = ctrl.DispositivoControlando.Identidade;
+        Identidade = identidade = ctrl.DispositivoControlando.Identidade;
 
         var controlador =
             await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken);
         if (controlador == null) return;
+        // The base control pass adds to the worked distance through .Value.
+        controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada ??= Length.Kilometre.Zero;
         await TaskObterTrabalho(controlador, identidade, cancellationToken);
         var disposableContainer = new DisposableContainer();
         disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(
@@ -605,7 +607,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
             SensoresFertil, ComandoFertil> controlador, IdentidadeDispositivoControlando identidade,
         CancellationToken cancellationToken)
     {
-        return Task.CompletedTask;
+        return MapaTaxaVariadaCarregar(controlador, cancellationToken);
     }
 
     private async Task ControladorDeMotorStatusSimulado(

@@ -15,6 +15,7 @@ public class FabricaTestes
     [InlineData(IdentidadeTipoControladorFertil.MotorHidraulicoCom3Produtos, typeof(ServicoControladorFertilMotorHidraulicoTresProdutos))]
     [InlineData(IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa, typeof(ServicoControladorFertilMotorEletrico))]
     [InlineData(IdentidadeTipoControladorFertil.MotorEletricoComTaxaFixa, typeof(ServicoControladorFertilMotorEletricoTaxaFixa))]
+    [InlineData(IdentidadeTipoControladorFertil.SimuladoraOperacao, typeof(ServicoControladorFertilSimulado))]
     [InlineData(IdentidadeTipoControladorFertil.PlacaIsoBus, typeof(ServicoControladorFertilIsoBus))]
     public void Criar_DaOServicoDeCadaTipo(IdentidadeTipoControladorFertil tipo, Type servico)
     {

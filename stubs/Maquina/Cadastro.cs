@@ -138,6 +138,7 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Se
         public float? Heading { get; set; }
         public float? Amper { get; set; }
         public Kilogram? NivelAtualDoTanqueP1 { get; set; }
+        public Kilogram? NivelAtualDoTanqueP2 { get; set; }
 
         public SensoresFertil Clone() => (SensoresFertil)MemberwiseClone();
     }
