@@ -1,6 +1,7 @@
 using Solribex.Dominio.Mensagens.ModuloCapacidade.Dados;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Indicadores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Sensores;
@@ -95,6 +96,14 @@ internal sealed class Cenario
     public Task Relatar(int secao, uint voltas = 0, float? rpm = null, int produto = 1) => HostFertil.Eletrico(Tipo)
         ? Host.MotoresEletricos.Relatar(Dispositivo, HostFertil.Motor(secao, produto), voltas, rpm)
         : Host.MotoresHidraulicos.Relatar(Dispositivo, HostFertil.Motor(secao, produto), voltas, rpm);
+
+    /// <summary>Changes the device's parameters in the registration, which publishes the change.</summary>
+    public async Task AlterarCadastro(Action<ParametroTipoAplicacaoFertil> alterar)
+    {
+        (await RepositorioDispositivoControlandoFertil.Obter(Host.Bus, Dispositivo, Identidade, default)).TryGetValue(out var registrado, out _);
+        alterar(registrado.Parametros);
+        await RepositorioDispositivoControlandoFertil.Alterar(Host.Bus, Dispositivo, registrado, default);
+    }
 
     public Task Profundidade(float valor) =>
         Host.Bus.Publish(new StatusSensorProfundidadeAlterado(Dispositivo, HostFertil.SensorProfundidade, new StatusSensorProfundidade(valor)));

@@ -1,5 +1,4 @@
 using Solribex.Framework.Modelo;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores.Avisos;
 using Solribex.Maquina.Controladores.Modelo.Fertil;
@@ -11,13 +10,19 @@ namespace Solribex.Maquina.Testes;
 
 public class ComandosTestes
 {
+    /// <summary>A product of each type that has the weight and volume tests, with its number.</summary>
+    public static TheoryData<IdentidadeTipoControladorFertil, EnumProduto, int> Produtos { get; } = new()
+    {
+        { IdentidadeTipoControladorFertil.Nenhum, EnumProduto.Produto1, 1 },
+        { IdentidadeTipoControladorFertil.MotorHidraulico, EnumProduto.Produto1, 1 },
+        { IdentidadeTipoControladorFertil.MotorHidraulicoCom2Produtos, EnumProduto.Produto2, 2 },
+        { IdentidadeTipoControladorFertil.MotorHidraulicoCom3Produtos, EnumProduto.Produto3, 3 },
+        { IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa, EnumProduto.Produto1, 1 },
+        { IdentidadeTipoControladorFertil.PlacaIsoBus, EnumProduto.Produto1, 1 },
+    };
+
     [Theory]
-    [InlineData(IdentidadeTipoControladorFertil.Nenhum, EnumProduto.Produto1, 1)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulico, EnumProduto.Produto1, 1)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulicoCom2Produtos, EnumProduto.Produto2, 2)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulicoCom3Produtos, EnumProduto.Produto3, 3)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa, EnumProduto.Produto1, 1)]
-    [InlineData(IdentidadeTipoControladorFertil.PlacaIsoBus, EnumProduto.Produto1, 1)]
+    [MemberData(nameof(Produtos))]
     public async Task Peso_OMotorDoProdutoNaSecaoEscolhidaDaAsVoltasNoRpm(IdentidadeTipoControladorFertil tipo, EnumProduto enumProduto, int produto)
     {
         var cenario = await Cenario.Iniciar(tipo, 0);
@@ -29,12 +34,7 @@ public class ComandosTestes
     }
 
     [Theory]
-    [InlineData(IdentidadeTipoControladorFertil.Nenhum, EnumProduto.Produto1, 1)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulico, EnumProduto.Produto1, 1)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulicoCom2Produtos, EnumProduto.Produto2, 2)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulicoCom3Produtos, EnumProduto.Produto3, 3)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa, EnumProduto.Produto1, 1)]
-    [InlineData(IdentidadeTipoControladorFertil.PlacaIsoBus, EnumProduto.Produto1, 1)]
+    [MemberData(nameof(Produtos))]
     public async Task Volume_AsVoltasSaoOPesoSobreACalibracao(IdentidadeTipoControladorFertil tipo, EnumProduto enumProduto, int produto)
     {
         var cenario = await Cenario.Iniciar(tipo, 0);
@@ -120,12 +120,8 @@ public class ComandosTestes
     public async Task Parametros_SaoSubstituidosEOsMotoresReconfigurados()
     {
         var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.MotorHidraulico);
-        var bus = cenario.Host.Bus;
-        (await RepositorioDispositivoControlandoFertil.Obter(bus, cenario.Dispositivo, cenario.Identidade, default)).TryGetValue(out var registrado, out _);
-        registrado.Parametros.CalibracaoProdutoUm = 0.4f;
-        registrado.Parametros.QuantidadePulsosPorVoltaP1 = 120;
 
-        await RepositorioDispositivoControlandoFertil.Alterar(bus, cenario.Dispositivo, registrado, default);
+        await cenario.AlterarCadastro(parametros => (parametros.CalibracaoProdutoUm, parametros.QuantidadePulsosPorVoltaP1) = (0.4f, 120));
 
         Assert.Equal(0.4f, cenario.Controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
         Assert.All([0, 1], secao => Assert.Equal(120, cenario.Host.MotoresHidraulicos.Obter(cenario.Dispositivo, HostFertil.Motor(secao)).Configuracao.PulsosPorVolta));

@@ -1,5 +1,4 @@
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.Modelo.Fertil;
@@ -76,12 +75,8 @@ public class EletricoTestes
     public async Task Parametros_SaoRecarregadosDoCadastroEACalibracaoAtualizada()
     {
         var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa);
-        var bus = cenario.Host.Bus;
-        (await RepositorioDispositivoControlandoFertil.Obter(bus, cenario.Dispositivo, cenario.Identidade, default)).TryGetValue(out var registrado, out _);
-        registrado.Parametros.CalibracaoProdutoUm = 0.25f;
-        registrado.Parametros.QuantidadePulsosPorVoltaP1 = 120;
 
-        await RepositorioDispositivoControlandoFertil.Alterar(bus, cenario.Dispositivo, registrado, default);
+        await cenario.AlterarCadastro(parametros => (parametros.CalibracaoProdutoUm, parametros.QuantidadePulsosPorVoltaP1) = (0.25f, 120));
         Assert.Equal(0.25f, cenario.Controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
         Assert.Equal(120, cenario.Host.MotoresEletricos.Obter(cenario.Dispositivo, HostFertil.Motor(1)).Configuracao.PulsosPorVolta);
 

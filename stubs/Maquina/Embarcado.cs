@@ -4,7 +4,6 @@ using Solribex.Dominio.Mensagens.ModuloCapacidade.Dados;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorEletrico.Dados;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloSimulado;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados
