@@ -115,7 +115,7 @@ public sealed class HostFertil
             new ComandoFertil(0, false, ComandoFertil.TaxaVariadaColuna.Coluna1), [new Metre(3), new Metre(3)]);
         controlador.StatusPosicao = new StatusPosicao(SolribexEpochDateTime.Now, Inicio, KilometrePerHour.Zero, new Metre(0));
         controlador.Zona = UtmZone.Of(Inicio);
-        Repositorio.Salvar(controlador, CancellationToken.None);
+        Repositorio.Salvar(controlador, CancellationToken.None).Wait();
         return controlador;
     }
 
