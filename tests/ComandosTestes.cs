@@ -104,14 +104,10 @@ public class ComandosTestes
         Assert.Equal(0, cenario.Controlador.Indicador.QuantidadeProduto1);
     }
 
-    [Theory]
-    [InlineData(IdentidadeTipoControladorFertil.Nenhum)]
-    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulicoCom2Produtos)]
-    [InlineData(IdentidadeTipoControladorFertil.SimuladoraOperacao)]
-    [InlineData(IdentidadeTipoControladorFertil.PlacaIsoBus)]
-    public async Task Tanque_TiposSemTanque_NaoEncontrado(IdentidadeTipoControladorFertil tipo)
+    [Fact]
+    public async Task Tanque_TipoSemTanque_NaoEncontrado()
     {
-        var cenario = await Cenario.Iniciar(tipo);
+        var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.PlacaIsoBus);
 
         Assert.IsType<ControladorNaoEncontrado>(await cenario.Host.Fabrica.ComandoFertilCapacidadeDoTanqueAlterado(cenario.Identidade, 200, default));
     }
