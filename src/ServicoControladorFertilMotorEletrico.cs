@@ -245,8 +245,9 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 controlador.SessaoDeTrabalho.ValorIndicador.AreaTrabalhada ??= Hectare.Zero;
                 controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + new Kilometre(distancia / 1000);
                 // Area is recomputed from the total distance times the section width on every
-                // update, not added up step by step.
-                controlador.SessaoDeTrabalho.ValorIndicador.AreaTrabalhada = new Hectare(controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value.Value * controlador.LarguraSecoes.Value);
+                // update, not added up step by step. One km times one m is 1000 m², a tenth of a
+                // hectare.
+                controlador.SessaoDeTrabalho.ValorIndicador.AreaTrabalhada = new Hectare(controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value.Value * controlador.LarguraSecoes.Value / 10);
             }
 
             lastPosition = controlador.StatusPosicao.Posicao;

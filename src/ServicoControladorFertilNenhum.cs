@@ -82,8 +82,10 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         var controlador =
             await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken);
         if (controlador == null) return;
-        // The base control pass adds to the worked distance through .Value.
+        // The base control pass adds to the worked distance through .Value, and the motor status
+        // handler adds to the applied quantity, so both get the base's defaults.
         controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada ??= Length.Kilometre.Zero;
+        controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ??= 100f;
         await TaskObterTrabalho(controlador, identidade, cancellationToken);
         var disposableContainer = new DisposableContainer();
         disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(

@@ -45,7 +45,7 @@ public class EletricoTestes
         await Task.Delay(1050);
         await cenario.Mover(10.8f);
         // The 2 m of the first fix, counted by the control pass, and the 3 m of the second on the ground.
-        Assert.Equal(0.005 * 6, indicador.AreaTrabalhada!.Value.Value, 3);
+        Assert.Equal(0.005 * 6 / 10, indicador.AreaTrabalhada!.Value.Value, 3);
         Assert.Equal(0.008, indicador.DistanciaTrabalhada!.Value.Value, 3);
         Assert.True(indicador.TempoProdutivo!.Value.Value > 0);
         Assert.Equal(indicador.AreaTrabalhada.Value.Value / (indicador.TempoProdutivo.Value.Value / 3600), indicador.Rendimento!.Value, 2);

@@ -6,10 +6,12 @@ namespace Solribex.Maquina.Testes;
 
 public class SensoresTestes
 {
-    [Fact]
-    public async Task StatusDoMotor_DaORpmEADoseReaisOErroEAQuantidadeAplicada()
+    [Theory]
+    [InlineData(IdentidadeTipoControladorFertil.Nenhum)]
+    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulico)]
+    public async Task StatusDoMotor_DaORpmEADoseReaisOErroEAQuantidadeAplicada(IdentidadeTipoControladorFertil tipo)
     {
-        var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.MotorHidraulico);
+        var cenario = await Cenario.Iniciar(tipo);
         await cenario.Mover();
 
         await cenario.Relatar(0, voltas: 40);
