@@ -44,22 +44,43 @@ for (var fixo = 1; fixo <= 3; fixo++)
     await Passo($"posição {fixo}: {velocidade} km/h", () => servico.TrocouPosicao(controlador, default));
 }
 
+Esperar();
 await Passo("status do motor da seção 0: 40 voltas", () => HostFertil.Eletrico(tipo)
     ? maquina.MotoresEletricos.Relatar(dispositivo, HostFertil.Motor(0), 40)
     : maquina.MotoresHidraulicos.Relatar(dispositivo, HostFertil.Motor(0), 40));
+Esperar();
 await Passo("profundidade 50", () => maquina.Bus.Publish(new StatusSensorProfundidadeAlterado(dispositivo, HostFertil.SensorProfundidade, new StatusSensorProfundidade(50))));
+Esperar();
 await Passo("sensor de adubo da seção 0 desligado", () => maquina.Bus.Publish(new StatusSensorAduboAlterado(dispositivo, HostFertil.SensorAdubo(0), new StatusSensorAdubo(false))));
 
 await Comando("peso: seção 0, 30 rpm, 10 voltas", () => maquina.Fabrica.ComandoControladorFertilPesoAlterado(identidade, true, 0, 30, 10, EnumProduto.Produto1, default));
+await MotorParado();
 await Comando("volume: seção 0, peso 5, 30 rpm", () => maquina.Fabrica.ComandoControladorVolumeAlterado(identidade, true, 0, 5, 30, EnumProduto.Produto1, default));
+await MotorParado();
 await Comando("tanque: +200", () => maquina.Fabrica.ComandoFertilCapacidadeDoTanqueAlterado(identidade, 200, default));
 await Comando("teste de rpm: 60 rpm por 11 s", () => maquina.Fabrica.ComandoControladorRpmTestAlterado(identidade, 0, true, 60, new Second(11), EnumProduto.Produto1, default));
+Console.WriteLine($"   limite de rpm: {controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1}");
 
 await Passo("Finalizado", () => servico.Finalizado(controlador, default));
 
 Console.WriteLine("indicadores: " + Valores(controlador.Indicador));
 Console.WriteLine("sensores: " + Valores(controlador.Sensores));
+for (var secao = 0; secao < controlador.Secoes.Count; secao++)
+    Console.WriteLine($"sensores da seção {secao}: " + Valores(controlador.Secoes[secao].Sensores));
 return 0;
+
+// Position time moves 30 s on without a fix, as on a machine that has been working, so that the
+// alarm windows (10 s and 20 s of position time) are open for the next event.
+void Esperar() => controlador.StatusPosicao = controlador.StatusPosicao with { Horario = new SolribexEpochDateTime(controlador.StatusPosicao.Horario.Milissegundos + 30_000) };
+
+// An electric service ends a dose test when the motor reports a stop more than 5 s after the test
+// began, as the device does at the end of its turns; until then it refuses the next test.
+async Task MotorParado()
+{
+    if (tipo is not (IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa or IdentidadeTipoControladorFertil.MotorEletricoComTaxaFixa)) return;
+    await Task.Delay(5100);
+    await Passo("status do motor da seção 0: parado", () => maquina.MotoresEletricos.Relatar(dispositivo, HostFertil.Motor(0), 10, 0));
+}
 
 async Task Passo(string passo, Func<Task> acao)
 {
