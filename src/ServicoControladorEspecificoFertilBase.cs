@@ -116,12 +116,11 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
         if (controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2 is null) controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2 = new(100f);
         if (controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP3 is null) controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP3 = new(100f);
 
-        // Loaded quantities default to 100 as well, which equals the default capacity. The
-        // remaining capacity then computes as 100 - 100 = 0, which is below 10% of 100, so the
-        // low-tank alarm fires on the first summarized check.
-        if (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 is null) controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = 100f;
-        if (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto2 is null) controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto2 = 100f;
-        if (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto3 is null) controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto3 = 100f;
+        // A new session has applied nothing yet, so the remaining capacity starts as the whole
+        // tank and the low-tank alarm stays quiet.
+        if (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 is null) controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = 0f;
+        if (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto2 is null) controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto2 = 0f;
+        if (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto3 is null) controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto3 = 0f;
 
         if (controlador.Sensores.RpmRealUm is null) controlador.Sensores.RpmRealUm = 0f;
         if (controlador.Sensores.DoseTeoricaUm is null) controlador.Sensores.DoseTeoricaUm = 0f;
@@ -141,8 +140,8 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
         if (controlador.Sensores.SensorProfundidade is null) controlador.Sensores.SensorProfundidade = 0f;
         if (controlador.Sensores.Velocidade is null) controlador.Sensores.Velocidade = KilometrePerHour.Zero;
 
-        // These indicators must be non-null because Controlando and TrocouPosicao add to
-        // DistanciaTrabalhada through .Value.
+        // These indicators must be non-null because TrocouPosicao adds to DistanciaTrabalhada
+        // through .Value.
         if (controlador.SessaoDeTrabalho.ValorIndicador.AreaTrabalhada is null) controlador.SessaoDeTrabalho.ValorIndicador.AreaTrabalhada = Hectare.Zero;
         if (controlador.SessaoDeTrabalho.ValorIndicador.AreaSemPecorrer is null) controlador.SessaoDeTrabalho.ValorIndicador.AreaSemPecorrer = Hectare.Zero;
         if (controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada is null) controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = Kilometre.Zero;
@@ -190,7 +189,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
     }
 
     /// <summary>
-    /// Only this handler and Controlando accumulate distance. Here it is added to the freshly
+    /// Only this handler accumulates distance, once per position fix. It is added to the freshly
     /// loaded copy and then saved.
     /// </summary>
     public virtual async Task TrocouPosicao(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> ctrl, CancellationToken cancellationToken)
@@ -204,8 +203,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
 
         if(controlador.Status)
         {
-            // The step distance is added here, and Controlando below adds the same
-            // StatusPosicao.Distancia again to the same object whenever Status is true.
+            // The step distance is worked distance only while the controller is active.
             controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + controlador.StatusPosicao.Distancia.ToKilometre();
         }
 
@@ -292,13 +290,13 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
 
             if (controlador.Sensores.SensorProfundidade != null && controlador.DispositivoAplicando.MetasSensor.SensorProfundidade != null)
             {
-                // Both depth bounds are shifted by +Desvio. With Maximo 30, Minimo 10 and Desvio
-                // 2, an alarm fires above 32 or below 12.
+                // Desvio widens both depth bounds. With Maximo 30, Minimo 10 and Desvio 2, an
+                // alarm fires above 32 or below 8.
                 if (controlador.Sensores.SensorProfundidade > controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Maximo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada, controlador.Sensores.SensorProfundidade.Value, controlador, true, cancellationToken).NoSync();
                 }
-                else if (controlador.Sensores.SensorProfundidade < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
+                else if (controlador.Sensores.SensorProfundidade < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo - controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada, controlador.Sensores.SensorProfundidade.Value, controlador, true, cancellationToken).NoSync();
                 }
@@ -329,8 +327,8 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
     {
         if (Identidade != controlador.DispositivoControlando.Identidade || cancellationToken.IsCancellationRequested) return Task.CompletedTask;
 
-        // Maxima, distance and target doses update only while Status is true. Heading and speed
-        // are copied regardless.
+        // Maxima and target doses update only while Status is true. Heading and speed are copied
+        // regardless.
         if(controlador.Status)
         {
             // The first reading seeds the maximum. After that, it only ever grows.
@@ -345,9 +343,6 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
             if(controlador.Sensores.Amper is not null && controlador.Sensores.Amper > controlador.SessaoDeTrabalho.ValorIndicador.AmperMaximo)
                 controlador.SessaoDeTrabalho.ValorIndicador.AmperMaximo = controlador.Sensores.Amper;
             
-            // Relies on DistanciaTrabalhada being non-null, as ensured in Inicializado.
-            controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + controlador.StatusPosicao.Distancia.ToKilometre();
-
             if(controlador.Comando.Comando.TaxaVariada)
             {
                 // Searches up to 5 nearest polygons within 10 m and takes the first one that

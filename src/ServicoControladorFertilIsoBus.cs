@@ -162,6 +162,9 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                 ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = distancia.Value + new Kilometre(distanciaDoTrabalho / 1000);
             }
 
+            // The step of this fix is worked distance while the controller is active.
+            ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + ctrltemp.StatusPosicao.Distancia.ToKilometre();
+
             lastPosition = ctrltemp.StatusPosicao.Posicao;
         }
 
@@ -208,6 +211,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         await Task.Delay(3000, cancellationToken);
 
         float somaTotalRpm = 0;
+        int secoesLidas = 0;
 
         for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
         {
@@ -216,11 +220,12 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
             {
                 float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
                 somaTotalRpm += rpmAtual;
+                secoesLidas++;
             }
         }
 
-        // Calcula a média
-        float mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+        // Calcula a média das seções lidas
+        float mediaRpm = somaTotalRpm / secoesLidas;
 
 
         // Reloaded in its for-saving form after the long wait, so the new maximum RPM is written
@@ -243,10 +248,11 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         if (controlador == null) return new ControladorDesligado(Identidade);
 
         // Turns needed for a given weight: weight / amount per turn. Weight 10 with calibration
-        // 0.5 gives 20 turns. A null calibration yields null and nothing is sent.
+        // 0.5 gives 20 turns. A null calibration yields null, a zero one a value that is not
+        // finite, and nothing is sent.
         var voltas = peso / controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm;
 
-        if (voltas.HasValue)
+        if (voltas.HasValue && float.IsFinite(voltas.Value))
         {
             // The cast to uint truncates the fraction, so 20.8 turns becomes 20.
             var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpmTeste, (uint)voltas.Value)), cancellationToken).NoSync();
@@ -289,10 +295,9 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                   ? doseTeorica * velocidade * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60.0f /
                     (((controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? 0) == 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm.Value : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm.Value) * 10000) : 0f;
 
-            // Sends a command only when the computed value differs from the last reported motor
-            // speed and the section has a motor component; the comparison uses the machine-wide
-            // reading, not a per-section one.
-            if (rpm != controlador.Sensores.RpmRealUm && controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != null)
+            // Sends a command only when the computed value differs from the speed this section's
+            // motor last reported and the section has a motor component.
+            if (rpm != controlador.Secoes[i].Sensores.RpmRealUm && controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != null)
                 await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpm)), cancellationToken).NoSync();
         }
     }
@@ -361,15 +366,17 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                 if (dispositivoControlandoSecoes.ComponenteTeorico0.IdentidadeComponente !=
                     notification.IdentidadeComponente) continue;
 
+                controlador.Secoes[i].Sensores.RpmRealUm = notification.StatusControladorMotor.RotacoesPorMinuto;
                 controlador.Secoes[i].Sensores.Velocidade = controlador.StatusPosicao.Velocidade;
                 controlador.Secoes[i].Sensores.DoseTeoricaUm = controlador.Comando.Comando.DoseProduto1;
 
                 if (controlador.StatusPosicao.Velocidade != KilometrePerHour.Zero)
                 {
 
-                    // Same dose formula as above, using the section's width and its own
-                    // calibration, or the machine one when the section has none.
-                    controlador.Secoes[i].Sensores.DoseRealUm = (notification.StatusControladorMotor.RotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000) / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
+                    // Same dose formula as above, using the section's width and the calibration
+                    // the rpm was computed with: the machine one, or the section's when the
+                    // machine has none.
+                    controlador.Secoes[i].Sensores.DoseRealUm = (notification.StatusControladorMotor.RotacoesPorMinuto * ((controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? 0) == 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000) / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                     controlador.Secoes[i].Sensores.ErroDaDoseUm = ((controlador.Secoes[i].Sensores.DoseRealUm - controlador.Secoes[i].Sensores.DoseTeoricaUm) / controlador.Secoes[i].Sensores.DoseTeoricaUm) * 100;
 
                     await TaskGerarAlarme(controlador, i, null, notification.StatusControladorMotor.RotacoesPorMinuto, null, cancellationToken).NoSync();
@@ -386,29 +393,33 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
     private async Task TaskGerarAlarme(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, int secao, bool? statusSensorAdubo, float? rpm, int? quantidadeSatelites, CancellationToken cancellationToken)
     {
         // Throttles alarm creation: at most one batch per totalTimeSecondAlarme seconds (10) of
-        // position time. The timestamp is only reset inside the window, so alarms that arrive in
-        // between are dropped, not queued.
+        // position time. The timestamp is only reset when an alarm is raised, so alarms that
+        // arrive in between are dropped, not queued, and a call that raises nothing closes
+        // nothing.
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarme).TotalSeconds.Value > totalTimeSecondAlarme)
         {
             if (statusSensorAdubo != null)
             {
                 if (!statusSensorAdubo.Value)
+                {
                     await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.TuboDeAduboNaoAtivo, 0, (byte)secao, controlador, true, cancellationToken).NoSync();
+                    timeSecondAlarme = controlador.StatusPosicao.Horario;
+                }
             }
 
             if (rpm != null && rpm == 0)
             {
                 await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.EsteiraParada, rpm.Value
                     , (byte)secao, controlador, false, cancellationToken).NoSync();
+                timeSecondAlarme = controlador.StatusPosicao.Horario;
             }
 
             if (quantidadeSatelites != null)
             {
                 await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.PerdaSinalGPS, quantidadeSatelites.Value
                     , (byte)secao, controlador, false, cancellationToken).NoSync();
+                timeSecondAlarme = controlador.StatusPosicao.Horario;
             }
-
-            timeSecondAlarme = controlador.StatusPosicao.Horario;
         }
     }
 
@@ -422,7 +433,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         }
 
         // Same throttle for summary alarms, with a 20-second window shared by every summary alarm
-        // kind.
+        // kind and closed only by an alarm.
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarmeResumido).TotalSeconds.Value > totalTimeSecondAlarmeResumido)
         {
             if (capacidadeTanque != null)
@@ -430,7 +441,10 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                 // Low-tank alarm fires below 10% of capacity: with a 1000 capacity it fires when
                 // less than 100 remains.
                 if (capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value * 0.10f)
+                {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1, capacidadeTanque.Value, controlador, false, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
+                }
             }
 
             if (rotacoesPorMinuto != null)
@@ -438,20 +452,23 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                 if (rotacoesPorMinuto > controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1)
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.RPMMaximoAlcancado, rotacoesPorMinuto.Value, controlador, false, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
 
             if (sensorDeProfundidade != null)
             {
-                // The deviation is added to both bounds, so the upper threshold is Maximo + Desvio
-                // and the lower is Minimo + Desvio.
+                // The deviation widens both bounds, so the upper threshold is Maximo + Desvio and
+                // the lower is Minimo - Desvio.
                 if (sensorDeProfundidade.Value > (controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Maximo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio))
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada, sensorDeProfundidade.Value, controlador, true, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
-                else if (sensorDeProfundidade.Value < (controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio))
+                else if (sensorDeProfundidade.Value < (controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo - controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio))
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada, sensorDeProfundidade.Value, controlador, true, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
 
@@ -465,7 +482,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
 
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMaxima,
                                             velocidadeAtual.Value.Value, controlador, false, cancellationToken).NoSync();
-
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
                 if (controlador.DispositivoControlando.Parametros.VelocidadeMinima > velocidadeAtual)
                 {
@@ -473,11 +490,9 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMinima,
                                             velocidadeAtual.Value.Value
                                             , controlador, false, cancellationToken).NoSync();
-
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
-
-            timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
 
 
         }
@@ -502,20 +517,15 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
 
         for (var i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
         {
-            // The scan stops at the first closed section or the first section whose tube sensor is
-            // not the one that notified. Only a leading run of open, matching sections can raise
-            // an alarm.
-            if (!controlador.Secoes[i].Status) break;
+            // Every section is scanned: a closed one, or one whose tube sensor is not the one that
+            // notified, is skipped.
+            if (!controlador.Secoes[i].Status) continue;
 
             var dispositivoControlandoSecoe = controlador.DispositivoControlando.Secoes[i];
             if (dispositivoControlandoSecoe.ComponenteTeorico1.IdentidadeComponente == notification.IdentidadeComponente)
             {
                 // The section index passed here is i + 1, while the motor path passes i unchanged.
                 await TaskGerarAlarme(controlador, i + 1, notification.StatusSensorAdubo.EstaHabilitado, null, null, cancellationToken).NoSync();
-            }
-            else
-            {
-                break;
             }
         }
     }

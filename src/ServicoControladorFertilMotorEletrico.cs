@@ -36,10 +36,18 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
     DateTime timeCalibra = DateTime.Now;
 
     /// <summary>
-    /// Last rpm commanded to a motor. It is shared by all sections and is used to skip repeat
-    /// commands and by the motor-stopped alarm.
+    /// Last rpm commanded to a motor, used by the motor-stopped alarm.
     /// </summary>
     float rpmTeorico;
+    /// <summary>
+    /// Last rpm commanded to each section's motor, by section index, used to skip repeat commands.
+    /// </summary>
+    readonly Dictionary<int, float> rpmTeoricoSecoes = [];
+    /// <summary>
+    /// Product already taken off the tank level out of quantidadeProdutoGasto, so each deduction
+    /// only takes the product used since the last one.
+    /// </summary>
+    float quantidadeProdutoDescontado;
     float potenciaMax;
     float potenciaMin;
     bool calibrandoDose;
@@ -50,22 +58,23 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
     volatile bool cancelTestRequested;
 
     /// <summary>
-    /// All throttle timestamps hold seconds since midnight. An alarm or action runs again only once
-    /// the difference from its stamp reaches the matching interval.
+    /// All throttle timestamps hold whole seconds of the system's monotonic tick count, which does
+    /// not wrap at midnight. An alarm or action runs again only once the difference from its stamp
+    /// reaches the matching interval.
     /// </summary>
-    int timeSecondVer = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondVerComandoMotor = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeResumidoQtProduto = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeResumidoInstabilidade = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeResumidoValvulaSuja = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmePerdaSinal = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeMotorParado = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeVelocidadeMaxima = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeVelocidadeMinima = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeEsteiraParada = (int)DateTime.Now.TimeOfDay.TotalSeconds;
-    int timeSecondAlarmeBombinaMotorDesconectado = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+    int timeSecondVer = (int)(Environment.TickCount64 / 1000);
+    int timeSecondVerComandoMotor = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeResumidoQtProduto = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeResumidoInstabilidade = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeResumidoValvulaSuja = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmePerdaSinal = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeMotorParado = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeVelocidadeMaxima = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeVelocidadeMinima = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeEsteiraParada = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeBombinaMotorDesconectado = (int)(Environment.TickCount64 / 1000);
 
-    int timeNow = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+    int timeNow = (int)(Environment.TickCount64 / 1000);
     /// <summary>
     /// Product per motor turn. The rpm and consumption formulas divide or multiply by it, so it
     /// falls back to 0.1 rather than null.
@@ -146,7 +155,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
         disposable = disposableContainer;
         // Resets the reference for worked-time steps so the first step does not count time from
         // object creation.
-        timeNow = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+        timeNow = (int)(Environment.TickCount64 / 1000);
         stopwatch.Start();
     }
 
@@ -195,7 +204,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
 
         // The GPS-loss alarm repeats at most once every totalTimeSecondAlarme seconds, and only at
         // 3 satellites or fewer.
-        int timeSecond = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+        int timeSecond = (int)(Environment.TickCount64 / 1000);
         if (timeSecond - timeSecondAlarmePerdaSinal > totalTimeSecondAlarme)
         {
             if (ctrl.StatusPosicao.NumSatelites <= 3)
@@ -252,6 +261,11 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
 
             lastPosition = controlador.StatusPosicao.Posicao;
         }
+        else
+        {
+            // Switched off, the path is transit: the next position after switching on starts again.
+            lastPosition = null;
+        }
 
         // Rate is area per productive hour. Example: 6 area units over 7200 s of productive time
         // gives 6 / 2 = 3 per hour. The guard on productive time prevents a divide by zero.
@@ -278,7 +292,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
 
         await Controlando(controlador, cancellationToken).NoSync();
 
-        await servicoControlador.Repositorio.Salvar(ctrl, cancellationToken).NoSync();
+        await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
     }
 
     /// <summary>
@@ -364,6 +378,8 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
         if (aviso != Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorEletrico.Dados.AvisosControladorMotorEletrico.TODOSOSAVISOSDEUSUARIO || tempo <= new Second(10))
         {
             calibrandoRpm = false;
+            // The motor was already sent the test rpm, so it is stopped again.
+            await StopMotorEletrico(controlador, sessao, cancellationToken).NoSync();
             return AlteracaoRealizada.SemMudancas;
         }
 
@@ -396,9 +412,10 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
         }
 
         // Turns = weight / product per turn. Example: 5 / 0.5 gives 10 turns. The result is null
-        // when the device has no calibration, and then no command is sent.
+        // when the device has no calibration, and not finite when it is zero, and then no command
+        // is sent.
         float? voltas = peso / controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm;
-        if (voltas != null)
+        if (voltas != null && float.IsFinite(voltas.Value))
         {
             var aviso = await bus.Send(new AlterarComandoControladorMotorEletrico(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente,
                                                                                   new(rpmTeste, (uint)voltas.Value)), cancellationToken).NoSync();
@@ -423,9 +440,10 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             return new Maquina.Controladores.Modelo.AgregadoControladores.Avisos.ControladorDesligado(Identidade);
         }
         
-        // The tank level is kept within 0 and the configured tank capacity.
-        var capacidade = controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 + quantidadeProduto;
-        if (capacidade > controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value)
+        // The tank level is kept within 0 and the configured tank capacity, if there is one. A level
+        // never set counts as empty.
+        var capacidade = (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ?? 0) + quantidadeProduto;
+        if (capacidade > controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1?.Value)
             capacidade = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value;
         if (capacidade < 0)
         {
@@ -435,6 +453,8 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
         // The aggregate is loaded again for saving. The value worked out from the restored copy is
         // written into it.
         controlador = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return new Maquina.Controladores.Modelo.AgregadoControladores.Avisos.ControladorDesligado(Identidade);
         controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = capacidade;
         await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
 
@@ -461,10 +481,10 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
         // 0.1 gives 20.
         float quantidadeProdutoGasto = quantidadeVoltas - quantidadeInicialVoltas;
         quantidadeProdutoGasto *= calib;
-        int timeNewAlarme = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+        int timeNewAlarme = (int)(Environment.TickCount64 / 1000);
 
-        // The tank level is only reduced when the summary-alarm interval has passed, not on every
-        // pass.
+        // The tank check and deduction wait for the summary-alarm interval after the last tank
+        // alarm.
         if (timeNewAlarme - timeSecondAlarmeResumidoQtProduto >= totalTimeSecondAlarmeResumido)
         {
             if (controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1 != null)
@@ -475,8 +495,11 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                     timeSecondAlarmeResumidoQtProduto = timeNewAlarme;
                 }
             }
-            // A negative amount used is treated as zero, so this step never raises the tank level.
-            controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 - (quantidadeProdutoGasto > 0 ? quantidadeProdutoGasto : 0);
+            // Only the product used since the last deduction is taken off. A negative amount is
+            // treated as zero, so this step never raises the tank level.
+            var quantidadeProdutoDesconto = quantidadeProdutoGasto - quantidadeProdutoDescontado;
+            controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 - (quantidadeProdutoDesconto > 0 ? quantidadeProdutoDesconto : 0);
+            quantidadeProdutoDescontado = quantidadeProdutoGasto;
         }
 
         for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
@@ -505,7 +528,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 rpm = doseTeorica * velocidade * largura * 60 / (calibracao * 10000);
             }
 
-            int timeNewComandoMotor = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+            int timeNewComandoMotor = (int)(Environment.TickCount64 / 1000);
 
             float diferencaNeg = rpm - 1;
             float diferencaPos = rpm + 1;
@@ -530,16 +553,12 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             {
                 if (controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1 != null)
                 {
-                    // Over the maximum rpm, the alarm fires and the commanded rpm is held at 95%
-                    // of the limit. Example: a limit of 100 gives 95. Limits of 1 or less are not
-                    // applied.
+                    // Over the maximum rpm, the alarm fires. The commanded rpm is held below the
+                    // limit after this block, whether the alarm window is open or not.
                     if (rpm > controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1)
                     {
                         await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMaxima, rpm, (byte)i, controlador, false, cancellationToken).NoSync();
                         timeSecondAlarmeVelocidadeMaxima = timeNewAlarme;
-
-                        if (controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1.Value > 1)
-                            rpm = controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1.Value * 0.95f;
                     }
                 }
                 if (controlador.DispositivoControlando.Parametros.VelocidadeMaxima != null)
@@ -553,6 +572,11 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                     }
                 }
             }
+
+            // Over the maximum rpm, the commanded rpm is held at 95% of the limit. Example: a limit
+            // of 100 gives 95. Limits of 1 or less are not applied.
+            if (rpm > controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1 && controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1.Value > 1)
+                rpm = controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1.Value * 0.95f;
 
             if (timeNewAlarme - timeSecondAlarmeVelocidadeMinima >= totalTimeSecondAlarme)
             {
@@ -576,15 +600,15 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 }
             }
 
-            // A command is sent only when the rpm differs from the last one sent and more than 1 s
-            // has passed. Because rpmTeorico and the timer are shared, at most one section is
+            // A command is sent only when the rpm differs from the last one sent to this section and
+            // more than 1 s has passed. Because the timer is shared, at most one section is
             // commanded per second.
-            if (rpmTeorico != rpm && (timeNewComandoMotor - timeSecondVerComandoMotor) > 1)
+            if (rpmTeoricoSecoes.GetValueOrDefault(i) != rpm && (timeNewComandoMotor - timeSecondVerComandoMotor) > 1)
             {
                 timeSecondVerComandoMotor = timeNewComandoMotor;
                 if (controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != null)
                 {
-                    rpmTeorico = rpm;
+                    rpmTeorico = rpmTeoricoSecoes[i] = rpm;
                     var resp = await bus.Send(new AlterarComandoControladorMotorEletrico(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente,
                                                                                          new(rpm)), cancellationToken).NoSync();
                 }
@@ -637,8 +661,10 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 }
                 else
                 {
-                    // A failed rpm read ends the test with an exception, and the motor is left as
-                    // commanded.
+                    // A failed rpm read ends the test with an exception, after the motor is stopped
+                    // and the control loop released.
+                    calibrandoRpm = false;
+                    await StopMotorEletrico(controlador, sessao, cancellationToken).NoSync();
                     throw new Exception("Erro obtendo controlador motor eletrico");
                 }
             }
@@ -665,11 +691,13 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             var alterar = await RepositorioDispositivoControlandoFertil.Alterar(bus, Identidade.IdentidadeDispositivo, dispositivoControlando, cancellationToken).NoSync();
             if (alterar != Maquina.Mensagens.ModuloControlador.DispositivosControlando.AvisosDispositivoControlando.TODOSOSAVISOSDEUSUARIO)
             {
+                calibrandoRpm = false;
                 return true;
             }
         }
         else
         {
+            calibrandoRpm = false;
             return true;
         }
 
@@ -810,7 +838,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             return;
         }
 
-        int timeNew = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+        int timeNew = (int)(Environment.TickCount64 / 1000);
         // Runs at most once per second. Earlier events in the same second are dropped.
         if ((timeNew - timeSecondVer) < 1)
             return;
@@ -832,7 +860,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             quantidadeVoltas = notification.StatusControladorMotorEletrico.TotalDeVoltas;
         }
 
-        int timeNewAlarme = (int)DateTime.Now.TimeOfDay.TotalSeconds;
+        int timeNewAlarme = (int)(Environment.TickCount64 / 1000);
 
         if (timeNewAlarme - timeSecondAlarmeResumidoInstabilidade >= totalTimeSecondAlarmeResumido)
         {
@@ -865,7 +893,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             // turning.
             if (controlador.Status && rpmTeorico > 0 && notification.StatusControladorMotorEletrico.StatusSaidaTransistor.Ampere > 0.1f && notification.StatusControladorMotorEletrico.RotacoesPorMinuto < 1 && notification.StatusControladorMotorEletrico.StatusSaidaTransistor.Potencia > potenciaMin)
             {
-                await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ValvulaSuja, notification.StatusControladorMotorEletrico.RotacoesPorMinuto, controlador, false, cancellationToken).NoSync();
+                await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.EsteiraParada, notification.StatusControladorMotorEletrico.RotacoesPorMinuto, controlador, false, cancellationToken).NoSync();
                 timeSecondAlarmeMotorParado = timeNewAlarme;
             }
         }
@@ -910,9 +938,9 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 if (controlador.StatusPosicao.Velocidade == KilometrePerHour.Zero)
                     break;
 
-                // The section calibration is preferred, and the device value is used when it is
-                // null.
-                float? calibracao = dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm;
+                // The calibration the rpm was computed with: the device-level calib, and the section
+                // value only when calib is zero.
+                float? calibracao = calib != 0.0f ? calib : dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm;
 
                 controlador.Secoes[i].Sensores.DoseRealUm = notification.StatusControladorMotorEletrico.RotacoesPorMinuto * calibracao * 10000 /
                                                     (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);

@@ -103,8 +103,6 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
         if (Identidade != ctrl.DispositivoControlando.Identidade || Identidade == null)
             return;
 
-        await base.TrocouPosicao(ctrl, cancellationToken).NoSync();
-
         var aggregate = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken).NoSync();
 
         if (aggregate == null)
@@ -136,9 +134,14 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 indicador.DistanciaTrabalhada += new Kilometre(calculatedDistance / 1000);
             }
 
-            // The last position only moves forward while the controller is active. The first
-            // segment after a pause is therefore measured from the last active fix.
+            // The last position only moves forward while the controller is active.
             lastPosition = aggregate.StatusPosicao.Posicao;
+        }
+        else
+        {
+            // The path driven while inactive is not worked, so the first fix after a pause only
+            // sets the start point again.
+            lastPosition = null;
         }
 
         // The motor speeds are recomputed on the aggregate loaded for saving, so that aggregate is
@@ -204,6 +207,7 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
             await Task.Delay(3000, cancellationToken).WithSync();
 
             float somaTotalRpm = 0;
+            int secoesLidas = 0;
             for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
             {
                 var valorRpm = await bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, false, false), cancellationToken).NoSync();
@@ -213,12 +217,13 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 {
                     float rpmAtual = controladorMotor!.Status.RotacoesPorMinuto;
                     somaTotalRpm += rpmAtual;
+                    secoesLidas++;
                 }
             }
 
-            // The sum is still divided by the total section count, so unread sections pull the
-            // average down. With no sections the result is NaN.
-            float mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+            // The sum is divided by the sections read, so unread sections do not pull the average
+            // down. With none read the result is NaN.
+            float mediaRpm = somaTotalRpm / secoesLidas;
 
             // The aggregate is reloaded for saving, because the one restored earlier is only used
             // for reading.
@@ -273,8 +278,9 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
             rpm = rpmTeste;
         }
 
-        // With no device calibration the division yields null, and no command is sent.
-        if (voltas != null)
+        // With no device calibration the division yields null, and with a zero one it is not
+        // finite: no command is sent.
+        if (voltas != null && float.IsFinite(voltas.Value))
         {
             var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpm, (uint)voltas.Value)), cancellationToken).NoSync();
             if (aviso == AvisosControladorMotor.CorrecaoAplicada)
@@ -296,12 +302,14 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
             return new ControladorDesligado(Identidade);
         }
 
-        // The amount is added to the current stock, so a negative amount removes product.
-        float? capacidade = controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 + quantidadeProduto;
+        // The amount is added to the current stock, so a negative amount removes product. A stock
+        // never set counts as empty.
+        float? capacidade = (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ?? 0) + quantidadeProduto;
 
         // The result is kept between 0 and the tank capacity. For example, 900 + 200 with a
-        // capacity of 1000 stores 1000, and 100 - 300 stores 0.
-        if (capacidade > controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1!.Value.Value)
+        // capacity of 1000 stores 1000, and 100 - 300 stores 0. Without a capacity there is no
+        // upper bound.
+        if (capacidade > controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1?.Value)
             capacidade = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1!.Value.Value;
 
         if (capacidade < 0)
@@ -311,6 +319,9 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
         // The stock is written on a fresh aggregate loaded for saving.
         controlador = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken).NoSync();
+
+        if (controlador == null)
+            return new ControladorDesligado(Identidade);
 
         controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = capacidade;
 
@@ -366,9 +377,9 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 rpm = doseTeorica * velocidade * largura * 60 / (calibracao * 10000);
             }
 
-            // The new speed is compared with the single measured RpmRealUm shared by all sections.
-            // A command is only sent when the value differs from that reading.
-            if (rpm != controlador.Sensores.RpmRealUm)
+            // The new speed is compared with the rpm this section's motor last reported. A command
+            // is only sent when the value differs from that reading.
+            if (rpm != controlador.Secoes[i].Sensores.RpmRealUm)
             {
                 // Sections without a motor component get no command.
                 if (controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != null)
@@ -485,7 +496,8 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
             indicadores.QuantidadeProduto1 = quantidadeProduto + quantidadePorVoltas;
 
-            var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1!.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP1.HasValue ? controlador.Sensores.NivelAtualDoTanqueP1!.Value.Value : 0);
+            // The product left is the tank level; without a level reading there is nothing to check.
+            var capacidadeTanque = controlador.Sensores.NivelAtualDoTanqueP1?.Value;
 
             await TaskGerarAlarmeResumido(controlador, cancellationToken, capacidadeTanque, notification.StatusControladorMotor.RotacoesPorMinuto).NoSync();
 
@@ -511,6 +523,7 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 // updated.
                 if (dispositivoControlandoSecoes.ComponenteTeorico0.IdentidadeComponente == notification.IdentidadeComponente)
                 {
+                    controlador.Secoes[i].Sensores.RpmRealUm = notification.StatusControladorMotor.RotacoesPorMinuto;
                     controlador.Secoes[i].Sensores.Velocidade = controlador.StatusPosicao.Velocidade;
                     controlador.Secoes[i].Sensores.DoseTeoricaUm = controlador.Comando.Comando.DoseProduto1;
 
@@ -519,10 +532,10 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                     if (controlador.StatusPosicao.Velocidade == KilometrePerHour.Zero)
                         break;
 
-                    // This is the same inverse formula per section. It uses the section's own
-                    // calibration when one is set, otherwise the device calibration, and the
+                    // This is the same inverse formula per section. It uses the calibration that
+                    // Controlando computed the rpm with, the device's unless it is missing, and the
                     // section's working width instead of the whole machine width.
-                    controlador.Secoes[i].Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm == null ? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm : dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm)! * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond()!.Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura!.Value * 60);
+                    controlador.Secoes[i].Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm)! * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond()!.Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura!.Value * 60);
                     controlador.Secoes[i].Sensores.ErroDaDoseUm = ((controlador.Secoes[i].Sensores.DoseRealUm - controlador.Secoes[i].Sensores.DoseTeoricaUm) / controlador.Secoes[i].Sensores.DoseTeoricaUm) * 100;
 
                     await TaskGerarAlarme(controlador, i, null, notification.StatusControladorMotor.RotacoesPorMinuto, null, cancellationToken).NoSync();
@@ -537,8 +550,9 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
     private async Task TaskGerarAlarme(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, int secao, bool? statusSensorAdubo, float? rpm, int? quantidadeSatelites, CancellationToken cancellationToken)
     {
-        // Alarms are throttled to one check every totalTimeSecondAlarme seconds of position time.
-        // The timestamp moves forward even when no alarm is raised.
+        // Alarms are throttled to one batch every totalTimeSecondAlarme seconds of position time.
+        // The timestamp only moves forward when an alarm is raised, so a check that finds nothing
+        // leaves the window open for the next one.
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarme).TotalSeconds.Value > totalTimeSecondAlarme)
         {
             if (statusSensorAdubo != null)
@@ -546,6 +560,7 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 if (!statusSensorAdubo.Value)
                 {
                     await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.TuboDeAduboNaoAtivo, 0, (byte)secao, controlador, true, cancellationToken).NoSync();
+                    timeSecondAlarme = controlador.StatusPosicao.Horario;
                 }
             }
 
@@ -553,14 +568,14 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
             if (rpm != null && rpm == 0)
             {
                 await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.EsteiraParada, rpm.Value, (byte)secao, controlador, false, cancellationToken).NoSync();
+                timeSecondAlarme = controlador.StatusPosicao.Horario;
             }
 
             if (quantidadeSatelites != null)
             {
                 await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.PerdaSinalGPS, quantidadeSatelites.Value, (byte)secao, controlador, false, cancellationToken).NoSync();
+                timeSecondAlarme = controlador.StatusPosicao.Horario;
             }
-
-            timeSecondAlarme = controlador.StatusPosicao.Horario;
         }
     }
 
@@ -579,6 +594,8 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
     private async Task TaskGerarAlarmeResumido(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, CancellationToken cancellationToken, float? capacidadeTanque = null, float? rotacoesPorMinuto = null, float? sensorDeProfundidade = null, KilometrePerHour? velocidadeAtual = null)
     {
+        // The window only closes when an alarm is raised, so a report that raises nothing does
+        // not hold back the depth or speed alarms that follow it.
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarmeResumido).TotalSeconds.Value > totalTimeSecondAlarmeResumido)
         {
 
@@ -586,24 +603,28 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
             if (capacidadeTanque != null && capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1!.Value.Value * 0.1f)
             {
                 await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1, capacidadeTanque!.Value, controlador, false, cancellationToken).NoSync();
+                timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
             }
 
             if (rotacoesPorMinuto != null && rotacoesPorMinuto > controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1)
             {
                 await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.RPMMaximoAlcancado, rotacoesPorMinuto!.Value, controlador, false, cancellationToken).NoSync();
+                timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
             }
 
             if (sensorDeProfundidade != null)
             {
-                // Both depth bounds are shifted by the same deviation: above Maximo plus Desvio,
-                // or below Minimo plus Desvio.
+                // The deviation widens both depth bounds: above Maximo plus Desvio, or below
+                // Minimo minus Desvio.
                 if (sensorDeProfundidade.Value > (controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Maximo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio))
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada, sensorDeProfundidade.Value, controlador, true, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
-                else if (sensorDeProfundidade.Value < (controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio))
+                else if (sensorDeProfundidade.Value < (controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo - controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio))
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada, sensorDeProfundidade.Value, controlador, true, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
 
@@ -613,14 +634,15 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 if (controlador.DispositivoControlando.Parametros.VelocidadeMaxima < velocidadeAtual)
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMaxima, velocidadeAtual.Value.Value, controlador, false, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
 
                 if (controlador.DispositivoControlando.Parametros.VelocidadeMinima > velocidadeAtual)
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMinima, velocidadeAtual.Value.Value, controlador, false, cancellationToken).NoSync();
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
-            timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
         }
     }
 
@@ -662,10 +684,10 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
         for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
         {
-            // Scanning stops at the first section that is off, or at the first one whose sensor
-            // does not match.
+            // Every section is looked at: one that is off, or whose sensor does not match, is
+            // skipped.
             if (!controlador.Secoes[i].Status)
-                break;
+                continue;
 
             var dispositivoControlandoSecoes = controlador.DispositivoControlando.Secoes[i];
 
@@ -674,8 +696,6 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
                 // The alarm is given the section number starting from 1, not the index.
                 await TaskGerarAlarme(controlador, i + 1, statusSensorAdubo: notification.StatusSensorAdubo.EstaHabilitado, null, null, cancellationToken).NoSync();
             }
-            else
-                break;
         }
     }
     #endregion

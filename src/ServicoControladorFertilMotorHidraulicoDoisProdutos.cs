@@ -190,22 +190,27 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     if (aviso != 0) return AlteracaoRealizada.SemMudancas;
                 }
 
+                // Gives the motors three seconds to reach speed before their rpm is read.
+                await Task.Delay(3000, cancellationToken);
+
                 // Variável para armazenar a soma total dos rpm
                 float somaTotalRpm = 0;
+                int secoesLidas = 0;
                 // Loop através de cada seção para calcular a soma dos rpm
                 for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                 {
-                    // The rpm read back is the last one the motor reported, not a refreshed
-                    // reading.
+                    // The rpm read back is the last one the motor reported, after the wait, not a
+                    // refreshed reading.
                     var valorRpm = await Bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, Atualizar: false), cancellationToken);
                     if (valorRpm.TryGetValue(out var controladorMotor, out _))
                     {
                         float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
                         somaTotalRpm += rpmAtual;
+                        secoesLidas++;
                     }
                 }
-                // Calcula a média dos rpm
-                float mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+                // Calcula a média dos rpm das seções lidas
+                float mediaRpm = somaTotalRpm / secoesLidas;
                 // The measured average becomes the overspeed limit that the motor status handler
                 // checks against.
                 controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1 = mediaRpm;
@@ -219,8 +224,12 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     if (aviso != 0) return AlteracaoRealizada.SemMudancas;
                 }
 
+                // Gives the motors three seconds to reach speed before their rpm is read.
+                await Task.Delay(3000, cancellationToken);
+
                 // Variável para armazenar a soma total dos rpm
                 float somaTotalRpm = 0;
+                int secoesLidas = 0;
                 // Loop através de cada seção para calcular a soma dos rpm
                 for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                 {
@@ -229,10 +238,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     {
                         float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
                         somaTotalRpm += rpmAtual;
+                        secoesLidas++;
                     }
                 }
-                // Calcula a média dos rpm
-                float mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+                // Calcula a média dos rpm das seções lidas
+                float mediaRpm = somaTotalRpm / secoesLidas;
                 controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP2 = mediaRpm;
                 await servicoControlador.Repositorio.Salvar(controlador, cancellationToken);
             }
@@ -252,13 +262,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             if (controlador == null) return new ControladorDesligado(Identidade);
 
             var soma = peso;
-            // Turns = entered quantity / device product 1 calibration; e.g. 10 / 0.5 = 20 turns.
-            // The same calibration is used for product 2, and a null calibration sends nothing.
-            var voltas = soma / controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm;
+            // Turns = entered quantity / device calibration of the product; e.g. 10 / 0.5 = 20
+            // turns. A null or zero calibration sends nothing.
+            var voltas = soma / (enumProduto == EnumProduto.Produto2 ? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
 
             if (enumProduto == EnumProduto.Produto1)
             {
-                if (voltas != null)
+                if (voltas != null && float.IsFinite(voltas.Value))
                 {
                     // The turn count is truncated when cast to uint.
                     var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpmTeste, (uint)voltas.Value)), cancellationToken);
@@ -267,7 +277,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             }
             else if (enumProduto == EnumProduto.Produto2)
             {
-                if (voltas != null)
+                if (voltas != null && float.IsFinite(voltas.Value))
                 {
                     var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico2.IdentidadeComponente, new ComandoControladorMotor(rpmTeste, (uint)voltas.Value)), cancellationToken);
                     if (aviso == 0) return AlteracaoRealizada.Corretamente;
@@ -298,6 +308,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             // Zero rpm is forced when no device-wide calibration for product 1 exists and at least
             // one section also lacks it.
             bool setRpmToZero = controlador.DispositivoControlando.Secoes.Any(x => x.Parametros.CalibracaoProdutoUm is null or 0) && (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0);
+            // The same rule for product 2 alone: its motors are sent 0 while product 1 runs.
+            bool setRpmToZeroP2 = controlador.DispositivoControlando.Secoes.Any(x => x.Parametros.CalibracaoProdutoDois is null or 0) && (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois is null or 0);
 
             for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
             {
@@ -310,7 +322,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     // A device-wide calibration overrides the section one; the section value is
                     // read with .Value, so it must be set whenever the device value is null or 0.
                     float calibracaoP1 = (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0) ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm.Value : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm.Value;
-                    float calibracaoP2 = (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois is null or 0) ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois.Value : controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois.Value;
+                    float calibracaoP2 = setRpmToZeroP2 ? 0 : (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois is null or 0) ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois.Value : controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois.Value;
                     float largura = (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value;
 
                     // Motor rpm = dose × speed (m/s) × section width (m) × 60 / (calibration ×
@@ -318,7 +330,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     // motor turn. Example: dose 200, speed 2 m/s, width 3 m, calibration 0.5 gives
                     // 200×2×3×60/(0.5×10000) = 14.4 rpm.
                     rpmMotorP1 = doseTeoricaP1 * velocidade * largura * 60 / (calibracaoP1 * 10000);
-                    rpmMotorP2 = doseTeoricaP2 * velocidade * largura * 60 / (calibracaoP2 * 10000);
+                    rpmMotorP2 = setRpmToZeroP2 ? 0 : doseTeoricaP2 * velocidade * largura * 60 / (calibracaoP2 * 10000);
                 }
 
                 // A motor command is sent only for sections whose component identity is set;
@@ -358,13 +370,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 // report.
                 controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 += quantidadeDeVoltas * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm;
 
-                // The value compared is tank capacity minus the current level; the alarm fires
-                // when it falls below 10% of capacity, e.g. capacity 1000 and level 950 gives 50 <
-                // 100.
-                var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP1?.Value ?? 0);
+                // The value compared is the product left, the current tank level; the alarm fires
+                // when it falls below 10% of capacity, e.g. capacity 1000 and level 50 gives 50 <
+                // 100. Without a level reading there is nothing to compare.
+                var capacidadeTanque = controlador.Sensores.NivelAtualDoTanqueP1?.Value;
                 if (capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value * 0.1f)
                 {
-                    await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1, capacidadeTanque, 0, controlador, false, cancellationToken);
+                    await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1, capacidadeTanque.Value, 0, controlador, false, cancellationToken);
                 }
 
                 controlador.Sensores.DoseRealUm = 0;
@@ -389,9 +401,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     // the dose and stopped-belt alarms.
                     if (controlador.StatusPosicao.Velocidade == KilometrePerHour.Zero) break;
 
-                    // Per-section real dose uses the section calibration when present, otherwise
-                    // the device one, and that section's own width.
-                    controlador.Secoes[i].Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
+                    // Per-section real dose uses the calibration the rpm was computed with, the
+                    // device one unless it is missing, and that section's own width.
+                    controlador.Secoes[i].Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                     controlador.Secoes[i].Sensores.ErroDaDoseUm = ((controlador.Secoes[i].Sensores.DoseRealUm - controlador.Secoes[i].Sensores.DoseTeoricaUm) / controlador.Secoes[i].Sensores.DoseTeoricaUm) * 100;
 
                     // A NaN error, for example from a theoretical dose of 0 giving 0/0, raises no
@@ -421,10 +433,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 var quantidadeDeVoltas = notification.StatusControladorMotor.TotalDeVoltas;
                 controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto2 += quantidadeDeVoltas * controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois;
 
-                var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP2?.Value ?? 0);
+                var capacidadeTanque = controlador.Sensores.NivelAtualDoTanqueP2?.Value;
                 if (capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP2.Value.Value * 0.1f)
                 {
-                    await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP2, capacidadeTanque, 0, controlador, false, cancellationToken);
+                    await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP2, capacidadeTanque.Value, 0, controlador, false, cancellationToken);
                 }
 
                 controlador.Sensores.DoseRealDois = 0;
@@ -442,7 +454,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     controlador.Secoes[i].Sensores.DoseRealDois = 0;
                     if (controlador.StatusPosicao.Velocidade == KilometrePerHour.Zero) break;
 
-                    controlador.Secoes[i].Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
+                    controlador.Secoes[i].Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois is null or 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois : controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                     controlador.Secoes[i].Sensores.ErroDaDoseDois = ((controlador.Secoes[i].Sensores.DoseRealDois - controlador.Secoes[i].Sensores.DoseTeoricaDois) / controlador.Secoes[i].Sensores.DoseTeoricaDois) * 100;
 
                     if (controlador.Secoes[i].Sensores.ErroDaDoseDois is not (float.NaN) && (controlador.Secoes[i].Sensores.ErroDaDoseDois > controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio || controlador.Secoes[i].Sensores.ErroDaDoseDois < -controlador.DispositivoAplicando.MetasSensor.ErroDaDoseDois?.Desvio))
@@ -472,13 +484,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             // Depth is read only from the device-level ComponenteTeorico1 sensor.
             if (notification.IdentidadeComponente == controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
             {
-                // Both limits add the deviation: the alarm fires above maximum plus deviation or
-                // below minimum plus deviation.
+                // The deviation widens both limits: the alarm fires above maximum plus deviation
+                // or below minimum minus deviation.
                 if (notification.StatusSensorProfundidade.Valor > controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Maximo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada, notification.StatusSensorProfundidade.Valor, 0, controlador, true, cancellationToken);
                 }
-                else if (notification.StatusSensorProfundidade.Valor < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
+                else if (notification.StatusSensorProfundidade.Valor < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo - controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada, notification.StatusSensorProfundidade.Valor, 0, controlador, true, cancellationToken);
                 }
@@ -649,9 +661,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                             // search.
                             if ((doseProduto1 != 0 && doseProduto1 != comando.DoseProduto1) || (doseProduto2 != 0 && doseProduto2 != comando.DoseProduto2))
                             {
-                                // A zero dose from the map is passed on as-is for the product that
-                                // did not change.
-                                return Task.FromResult(new ComandoFertil(doseProduto1, doseProduto2, comando.TaxaVariada, comando.TaxaVariadaColunaP1, comando.TaxaVariadaColunaP2));
+                                // A zero dose from the map keeps the current dose of that product.
+                                return Task.FromResult(new ComandoFertil(doseProduto1 != 0 ? doseProduto1 : comando.DoseProduto1, doseProduto2 != 0 ? doseProduto2 : comando.DoseProduto2, comando.TaxaVariada, comando.TaxaVariadaColunaP1, comando.TaxaVariadaColunaP2));
                             }
 
                             break;

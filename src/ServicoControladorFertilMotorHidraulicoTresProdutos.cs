@@ -218,7 +218,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     }
                 }
 
+                // Gives the motors three seconds to reach speed before their rpm is read.
+                await Task.Delay(3000, cancellationToken).NoSync();
+
                 float somaTotalRpm = 0;
+                int secoesLidas = 0;
                 if(enumProduto == EnumProduto.Produto1)
                 {
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
@@ -229,10 +233,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
                             somaTotalRpm += rpmAtual;
+                            secoesLidas++;
                         }
                     }
 
-                    var mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+                    var mediaRpm = somaTotalRpm / secoesLidas;
 
                     controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1 = mediaRpm;
                 }
@@ -246,10 +251,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
                             somaTotalRpm += rpmAtual;
+                            secoesLidas++;
                         }
                     }
 
-                    var mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+                    var mediaRpm = somaTotalRpm / secoesLidas;
 
                     controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP2 = mediaRpm;
                 }
@@ -263,10 +269,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
                             somaTotalRpm += rpmAtual;
+                            secoesLidas++;
                         }
                     }
 
-                    var mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+                    var mediaRpm = somaTotalRpm / secoesLidas;
 
                     controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP3 = mediaRpm;
                 }
@@ -280,10 +287,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
                             somaTotalRpm += rpmAtual;
+                            secoesLidas++;
                         }
                     }
 
-                    var mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+                    var mediaRpm = somaTotalRpm / secoesLidas;
 
                     controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1 = mediaRpm;
                 }
@@ -350,7 +358,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 }
                 rpm = rpmTeste;
             }
-            if (voltas.HasValue && secao >= 0 && secao < controlador.DispositivoControlando.Secoes.Count)
+            if (voltas.HasValue && float.IsFinite(voltas.Value) && secao >= 0 && secao < controlador.DispositivoControlando.Secoes.Count)
             {
                 if (enumProduto == EnumProduto.Produto1 || enumProduto == EnumProduto.Nenhum)
                 {
@@ -382,7 +390,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                         return AlteracaoRealizada.Corretamente;
                 }
 
-                return AlteracaoRealizada.Corretamente;
+                return AlteracaoRealizada.SemMudancas;
             }
 
             return AlteracaoRealizada.SemMudancas;
@@ -507,16 +515,27 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.RPMMaximoAlcancado, notification.StatusControladorMotor.RotacoesPorMinuto, 0, controlador, false, cancellationToken).NoSync();
             }
 
-            controlador.Sensores.RpmRealUm = notification.StatusControladorMotor.RotacoesPorMinuto;
+            // The reporting motor's product: ComponenteTeorico0, 2 or 4 of a section drive products
+            // 1, 2 and 3. Only that product's readings and quantities change.
+            var produto = controlador.DispositivoControlando.Secoes.Any(x => x.ComponenteTeorico0.IdentidadeComponente == notification.IdentidadeComponente) ? 1
+                : controlador.DispositivoControlando.Secoes.Any(x => x.ComponenteTeorico2.IdentidadeComponente == notification.IdentidadeComponente) ? 2
+                : controlador.DispositivoControlando.Secoes.Any(x => x.ComponenteTeorico4.IdentidadeComponente == notification.IdentidadeComponente) ? 3 : 0;
 
-            var quantidadeDeVoltas = notification.StatusControladorMotor.TotalDeVoltas;
-            controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 + (quantidadeDeVoltas * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
-
-            float capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value - (controlador.Sensores.NivelAtualDoTanqueP1.HasValue ? controlador.Sensores.NivelAtualDoTanqueP1.GetValueOrDefault().Value : 0);
-
-            if (capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value * 0.10f)
+            if (produto == 1)
             {
-                await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1, capacidadeTanque, 0, controlador, false, cancellationToken).NoSync();
+                controlador.Sensores.RpmRealUm = notification.StatusControladorMotor.RotacoesPorMinuto;
+
+                var quantidadeDeVoltas = notification.StatusControladorMotor.TotalDeVoltas;
+                controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 = controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 + (quantidadeDeVoltas * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
+
+                // The product left is the tank level; without a level reading there is nothing to
+                // compare.
+                float? capacidadeTanque = controlador.Sensores.NivelAtualDoTanqueP1?.Value;
+
+                if (capacidadeTanque < controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value * 0.10f)
+                {
+                    await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1, capacidadeTanque.Value, 0, controlador, false, cancellationToken).NoSync();
+                }
             }
 
             controlador.Sensores.Velocidade = controlador.StatusPosicao.Velocidade;
@@ -524,24 +543,40 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             controlador.Sensores.DoseTeoricaDois = controlador.Comando.Comando.DoseProduto2;
             controlador.Sensores.DoseTeoricaTres = controlador.Comando.Comando.DoseProduto3;
 
-            controlador.Sensores.DoseRealUm = 0;
-            controlador.Sensores.DoseRealDois = 0;
-            controlador.Sensores.DoseRealTres = 0;
-
-            controlador.Sensores.ErroDaDoseUm = 100;
-            controlador.Sensores.ErroDaDoseDois = 100;
-            controlador.Sensores.ErroDaDoseTres = 100;
+            // The real dose and error of the reporting product only, from its own motor's rpm.
+            if (produto == 1)
+            {
+                controlador.Sensores.DoseRealUm = 0;
+                controlador.Sensores.ErroDaDoseUm = 100;
+            }
+            else if (produto == 2)
+            {
+                controlador.Sensores.DoseRealDois = 0;
+                controlador.Sensores.ErroDaDoseDois = 100;
+            }
+            else if (produto == 3)
+            {
+                controlador.Sensores.DoseRealTres = 0;
+                controlador.Sensores.ErroDaDoseTres = 100;
+            }
 
             if (controlador.StatusPosicao.Velocidade != KilometrePerHour.Zero)
             {
-                controlador.Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
-                controlador.Sensores.ErroDaDoseUm = (controlador.Sensores.DoseRealUm - controlador.Sensores.DoseTeoricaUm) / controlador.Sensores.DoseTeoricaUm * 100;
-
-                controlador.Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
-                controlador.Sensores.ErroDaDoseDois = (controlador.Sensores.DoseRealDois - controlador.Sensores.DoseTeoricaDois) / controlador.Sensores.DoseTeoricaDois * 100;
-
-                controlador.Sensores.DoseRealTres = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
-                controlador.Sensores.ErroDaDoseTres = (controlador.Sensores.DoseRealTres - controlador.Sensores.DoseTeoricaTres) / controlador.Sensores.DoseTeoricaTres * 100;
+                if (produto == 1)
+                {
+                    controlador.Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.ErroDaDoseUm = (controlador.Sensores.DoseRealUm - controlador.Sensores.DoseTeoricaUm) / controlador.Sensores.DoseTeoricaUm * 100;
+                }
+                else if (produto == 2)
+                {
+                    controlador.Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.ErroDaDoseDois = (controlador.Sensores.DoseRealDois - controlador.Sensores.DoseTeoricaDois) / controlador.Sensores.DoseTeoricaDois * 100;
+                }
+                else if (produto == 3)
+                {
+                    controlador.Sensores.DoseRealTres = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.ErroDaDoseTres = (controlador.Sensores.DoseRealTres - controlador.Sensores.DoseTeoricaTres) / controlador.Sensores.DoseTeoricaTres * 100;
+                }
             }
 
             for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
@@ -583,7 +618,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
             if (controlador.StatusPosicao.Velocidade != KilometrePerHour.Zero)
             {
-                controlador.Secoes[i].Sensores.DoseRealTres = rotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoTres ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
+                controlador.Secoes[i].Sensores.DoseRealTres = rotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres is null or 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoTres : controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                 controlador.Secoes[i].Sensores.ErroDaDoseTres = (controlador.Secoes[i].Sensores.DoseRealTres - controlador.Secoes[i].Sensores.DoseTeoricaTres) / controlador.Secoes[i].Sensores.DoseTeoricaTres * 100;
 
                 if (!controlador.Secoes[i].Sensores.ErroDaDoseTres.Equals(float.NaN) &&
@@ -611,7 +646,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
             if (controlador.StatusPosicao.Velocidade != KilometrePerHour.Zero)
             {
-                controlador.Secoes[i].Sensores.DoseRealDois = rotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
+                controlador.Secoes[i].Sensores.DoseRealDois = rotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois is null or 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoDois : controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                 controlador.Secoes[i].Sensores.ErroDaDoseDois = (controlador.Secoes[i].Sensores.DoseRealDois - controlador.Secoes[i].Sensores.DoseTeoricaDois) / controlador.Secoes[i].Sensores.DoseTeoricaDois * 100;
 
                 if (!controlador.Secoes[i].Sensores.ErroDaDoseDois.Equals(float.NaN) &&
@@ -639,7 +674,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
             if (controlador.StatusPosicao.Velocidade != KilometrePerHour.Zero)
             {
-                controlador.Secoes[i].Sensores.DoseRealUm = rotacoesPorMinuto * (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
+                controlador.Secoes[i].Sensores.DoseRealUm = rotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0 ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.SessaoDeTrabalho.Secoes[i].Largura.Value * 60);
                 controlador.Secoes[i].Sensores.ErroDaDoseUm = (controlador.Secoes[i].Sensores.DoseRealUm - controlador.Secoes[i].Sensores.DoseTeoricaUm) / controlador.Secoes[i].Sensores.DoseTeoricaUm * 100;
 
                 if (!controlador.Secoes[i].Sensores.ErroDaDoseUm.Equals(float.NaN) && 
@@ -681,7 +716,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 {
                     await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada, notification.StatusSensorProfundidade.Valor, 0, controlador, true, cancellationToken).NoSync();
                 }
-                else if (notification.StatusSensorProfundidade.Valor < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
+                else if (notification.StatusSensorProfundidade.Valor < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo - controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await this.ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada, notification.StatusSensorProfundidade.Valor, 0, controlador, true, cancellationToken).NoSync();
                 }

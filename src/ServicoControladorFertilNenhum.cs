@@ -82,10 +82,10 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         var controlador =
             await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken);
         if (controlador == null) return;
-        // The base control pass adds to the worked distance through .Value, and the motor status
+        // The position handler adds to the worked distance through .Value, and the motor status
         // handler adds to the applied quantity, so both get the base's defaults.
         controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada ??= Length.Kilometre.Zero;
-        controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ??= 100f;
+        controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ??= 0f;
         await TaskObterTrabalho(controlador, identidade, cancellationToken);
         var disposableContainer = new DisposableContainer();
         disposableContainer.Add(bus.RegisterEventHandler<StatusControladorMotorAlterado>(
@@ -165,22 +165,24 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         await Task.Delay(3000, cancellationToken);
 
         var somaTotalRpm = 0f;
+        var secoesLidas = 0;
 
         for (var i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
         {
             var valorRpm = await bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, false, false),
                 cancellationToken);
-            // A section whose read fails adds nothing to the sum but still counts in the divisor
-            // below, which lowers the average.
+            // A section whose read fails adds nothing to the sum and is not counted in the divisor
+            // below, so it does not lower the average.
             if (valorRpm.TryGetValue(out var controladorMotor, out _))
             {
                 var rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
                 somaTotalRpm += rpmAtual;
+                secoesLidas++;
             }
         }
 
-        var mediaRpm = somaTotalRpm / controlador.DispositivoControlando.Secoes.Count;
+        var mediaRpm = somaTotalRpm / secoesLidas;
 
         // The controller is reloaded in a saveable form, because the earlier instance came from a
         // read-only restore.
@@ -202,12 +204,13 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
             await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken);
         if (controlador == null) return new ControladorDesligado(identidade);
 
-        // The division is null when the calibration is null, and then no command is sent.
+        // The division is null when the calibration is null, and not finite when it is zero, and
+        // then no command is sent.
         var voltas = peso / controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm;
 
 
 
-        if (voltas != null)
+        if (voltas != null && float.IsFinite(voltas.Value))
         {
             var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente,
@@ -256,6 +259,9 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
 
             await TaskGerarAlarmeResumido(controlador, cancellationToken,
                 velocidadeAtual: controlador.StatusPosicao.Velocidade);
+
+            // The step of this fix is worked distance while the controller is active.
+            controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + controlador.StatusPosicao.Distancia.ToKilometre();
 
             // The total current is the sum of every section's current.
             controlador.Sensores.Amper = controlador.Secoes.Sum(x => x.Sensores.Amper);
@@ -344,9 +350,9 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                 rpm = (doseTeorica * velocidade * largura * 60) / (calibracao * 10000);
             }
 
-            // A command is sent only when the computed value differs from the last motor rpm
-            // stored on the controller. That stored value is controller-wide, not per section.
-            if (rpm != controlador.Sensores.RpmRealUm)
+            // A command is sent only when the computed value differs from the rpm this section's
+            // motor last reported.
+            if (rpm != controlador.Secoes[i].Sensores.RpmRealUm)
             {
                 await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpm)), cancellationToken);
             }
@@ -371,9 +377,9 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
             // counted once per event received.
             ind.QuantidadeProduto1 = ind.QuantidadeProduto1 +
                                      (quantidadeDeVoltas * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
-            // Capacity minus the current tank level, with a missing level read as 0.
-            var capacidadeTanque = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1!.Value.Value -
-                              (controlador.Sensores.NivelAtualDoTanqueP1?.Value ?? 0);
+            // The product left is the current tank level; without a level reading there is
+            // nothing to check.
+            var capacidadeTanque = controlador.Sensores.NivelAtualDoTanqueP1?.Value;
             await TaskGerarAlarmeResumido(controlador, cancellationToken,
                 capacidadeTanque, notification.StatusControladorMotor.RotacoesPorMinuto);
 
@@ -405,12 +411,13 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                     continue;
                 }
 
+                controlador.Secoes[i].Sensores.RpmRealUm = notification.StatusControladorMotor.RotacoesPorMinuto;
                 controlador.Secoes[i].Sensores.Velocidade = controlador.StatusPosicao.Velocidade;
                 controlador.Secoes[i].Sensores.DoseTeoricaUm =controlador.Comando.Comando.DoseProduto1;
                 if (controlador.StatusPosicao.Velocidade != Speed.KilometrePerHour.Zero)
                 {
                     controlador.Secoes[i].Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto *
-                                                               (dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) *
+                                                               (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm is null or 0f ? dispositivoControlandoSecoes.Parametros.CalibracaoProdutoUm : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) *
                                                                10000 /
                                                                (Speed.Conversion.ToMetrePerSecond(controlador.StatusPosicao.Velocidade).Value *
                                                                 (float) controlador.SessaoDeTrabalho.Secoes[i]
@@ -434,9 +441,8 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         bool? statusSensorAdubo, float? rpm, int? quantidadeSatelites,
         CancellationToken cancellationToken)
     {
-        // All per-section alarms share one 10 s window. The timestamp resets whenever the window
-        // elapses, even if no alarm fired, so the first call in each window decides which alarms
-        // are raised.
+        // All per-section alarms share one 10 s window. The timestamp resets only when an alarm
+        // is raised, so a call that raises nothing leaves the window open for the next one.
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarme).TotalSeconds.Value > totalTimeSecondAlarme)
         {
             if (statusSensorAdubo.HasValue)
@@ -448,7 +454,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                         (byte) secao,
                         controlador, true,
                         cancellationToken);
-                    
+                    timeSecondAlarme = controlador.StatusPosicao.Horario;
                 }
             }
 
@@ -459,7 +465,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                     FabricaIdentidadeAlarmeFertil.EsteiraParada, rpm.Value,
                     (byte) secao,
                     controlador, false, cancellationToken);
-                
+                timeSecondAlarme = controlador.StatusPosicao.Horario;
             }
 
             if (quantidadeSatelites is not null)
@@ -468,9 +474,8 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                     FabricaIdentidadeAlarmeFertil.PerdaSinalGPS, quantidadeSatelites.Value,
                     (byte) secao,
                     controlador, false, cancellationToken);
+                timeSecondAlarme = controlador.StatusPosicao.Horario;
             }
-
-            timeSecondAlarme = controlador.StatusPosicao.Horario;
         }
     }
 
@@ -480,9 +485,8 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         float? capacidadeTanque = null, float? rotacoesPorMinuto = null, float? sensorDeProfundidade = null,
         Speed.KilometrePerHour? velocidadeAtual = null)
     {
-        // The summary alarms share one 20 s window, reset on every elapsed call whatever argument
-        // was passed. A tank call can therefore use up the window before a depth or speed call
-        // arrives.
+        // The summary alarms share one 20 s window, reset only when an alarm is raised, so a tank
+        // or speed call that raises nothing does not use up the window before a depth call.
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarmeResumido).TotalSeconds.Value >
             totalTimeSecondAlarmeResumido)
         {
@@ -496,6 +500,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                         FabricaIdentidadeAlarmeFertil.CapacidadeDoTanqueP1,
                         capacidadeTanque.Value,
                         controlador, false, cancellationToken);
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
 
@@ -507,13 +512,13 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                         FabricaIdentidadeAlarmeFertil.RPMMaximoAlcancado,
                         rotacoesPorMinuto.Value,
                         controlador, false, cancellationToken);
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
 
             if (sensorDeProfundidade != null)
             {
-                // The deviation is added to both limits, so it shifts the whole allowed band
-                // upward rather than widening it.
+                // The deviation widens the allowed band on both sides.
                 if (sensorDeProfundidade >
                     controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Maximo +
                     controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
@@ -522,15 +527,17 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                         FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada,
                         sensorDeProfundidade.Value,
                         controlador, true, cancellationToken);
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
                 else if (sensorDeProfundidade <
-                         controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo +
+                         controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo -
                          controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarmeResumido.Criar(
                         FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada,
                         sensorDeProfundidade.Value,
                         controlador, true, cancellationToken);
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
                 }
             }
 
@@ -539,15 +546,19 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
             if (velocidadeAtual != null && velocidadeAtual != Speed.KilometrePerHour.Zero)
             {
                 if (controlador.DispositivoControlando.Parametros.VelocidadeMaxima! < velocidadeAtual)
+                {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMaxima,
                         velocidadeAtual.Value.Value, controlador, false, cancellationToken);
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
+                }
 
                 if (controlador.DispositivoControlando.Parametros.VelocidadeMinima! > velocidadeAtual)
+                {
                     await ServicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmeFertil.VelocidadeMinima,
                         velocidadeAtual.Value.Value, controlador, false, cancellationToken);
+                    timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
+                }
             }
-
-            timeSecondAlarmeResumido = controlador.StatusPosicao.Horario;
         }
     }
 
@@ -575,13 +586,13 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         if (identidade == null) return;
         var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken);
         if (controlador is null) return;
-        // The loop stops at the first inactive section or the first section whose sensor does not
-        // match. Only a run of matching, active sections from the start is examined.
+        // Every section is examined: an inactive one, or one whose sensor does not match, is
+        // skipped.
         for (var i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
         {
             if (controlador.Secoes[i].Status == false)
             {
-                break;
+                continue;
             }
             var dispositivoControlandoSecoe = controlador.DispositivoControlando.Secoes[i];
             if (dispositivoControlandoSecoe.ComponenteTeorico1.IdentidadeComponente == notification.IdentidadeComponente)
@@ -589,9 +600,6 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
                 // The section number sent here is one-based, unlike the zero-based index used by
                 // the motor events.
                 await TaskGerarAlarme(controlador, i + 1, notification.StatusSensorAdubo.EstaHabilitado, null, null, cancellationToken);
-            }
-            else {
-                break;
             }
         }
     }

@@ -134,8 +134,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             // Readings from any other depth component are ignored.
             if (notification.IdentidadeComponente == controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
             {
-                // The deviation is added to the maximum, so a reading must go past maximum +
-                // deviation before it counts as too deep.
+                // The deviation widens both limits, so a reading must go past maximum + deviation
+                // before it counts as too deep, or below minimum - deviation before it counts as
+                // too shallow.
                 if (notification.StatusSensorProfundidade.Valor > controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Maximo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarme.Criar(Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes.FabricaIdentidadeAlarmeFertil.ProfundidadeMaximaAlcancada,
@@ -145,7 +146,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                                                          true,
                                                          cancellationToken).NoSync();
                 }
-                else if (notification.StatusSensorProfundidade.Valor < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo + controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
+                else if (notification.StatusSensorProfundidade.Valor < controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Minimo - controlador.DispositivoAplicando.MetasSensor.SensorProfundidade.Desvio)
                 {
                     await ServicoApontamentoAlarme.Criar(Cadastro.DominioControlador.Mensagens.ModuloFertil.Alarmes.FabricaIdentidadeAlarmeFertil.ProfundidadeMinimaAlcancada,
                                                          notification.StatusSensorProfundidade.Valor,

@@ -38,23 +38,28 @@ public class ComandosTestes
     public async Task Volume_AsVoltasSaoOPesoSobreACalibracao(IdentidadeTipoControladorFertil tipo, EnumProduto enumProduto, int produto)
     {
         var cenario = await Cenario.Iniciar(tipo, 0);
+        var parametros = cenario.Controlador.DispositivoControlando.Parametros;
+        (parametros.CalibracaoProdutoDois, parametros.CalibracaoProdutoTres) = (0.25f, 0.25f);
 
         var resultado = await cenario.Host.Fabrica.ComandoControladorVolumeAlterado(cenario.Identidade, true, 1, 5, 30, enumProduto, default);
 
         Assert.Equal(AlteracaoRealizada.Corretamente, resultado);
-        Assert.Equal((HostFertil.Motor(1, produto), 30f, 10u), cenario.UltimoComando());
+        Assert.Equal((HostFertil.Motor(1, produto), 30f, produto == 1 ? 10u : 20u), cenario.UltimoComando());
     }
 
-    [Fact]
-    public async Task Volume_SemCalibracao_NaoEnviaNada()
+    [Theory]
+    [InlineData(IdentidadeTipoControladorFertil.Nenhum, 0f)]
+    [InlineData(IdentidadeTipoControladorFertil.MotorHidraulico, null)]
+    public async Task Volume_SemCalibracao_NaoEnviaNada(IdentidadeTipoControladorFertil tipo, float? calibracao)
     {
-        var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.MotorHidraulico, 0);
-        cenario.Controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm = null;
+        var cenario = await Cenario.Iniciar(tipo, 0);
+        cenario.Controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm = calibracao;
+        var enviados = cenario.Recebidos<AlterarComandoControladorMotor>().Count;
 
         var resultado = await cenario.Host.Fabrica.ComandoControladorVolumeAlterado(cenario.Identidade, true, 1, 5, 30, EnumProduto.Produto1, default);
 
         Assert.Equal(AlteracaoRealizada.SemMudancas, resultado);
-        Assert.Empty(cenario.Recebidos<AlterarComandoControladorMotor>());
+        Assert.Equal(enviados, cenario.Recebidos<AlterarComandoControladorMotor>().Count);
     }
 
     [Theory]
@@ -97,11 +102,15 @@ public class ComandosTestes
         var fabrica = cenario.Host.Fabrica;
 
         Assert.Equal(AlteracaoRealizada.Corretamente, await fabrica.ComandoFertilCapacidadeDoTanqueAlterado(cenario.Identidade, 200, default));
-        Assert.Equal(300, cenario.Controlador.Indicador.QuantidadeProduto1); // from the 100 set at the start
+        Assert.Equal(200, cenario.Controlador.Indicador.QuantidadeProduto1); // from the 0 of a new session
         await fabrica.ComandoFertilCapacidadeDoTanqueAlterado(cenario.Identidade, 1000, default);
         Assert.Equal(1000, cenario.Controlador.Indicador.QuantidadeProduto1);
         await fabrica.ComandoFertilCapacidadeDoTanqueAlterado(cenario.Identidade, -5000, default);
         Assert.Equal(0, cenario.Controlador.Indicador.QuantidadeProduto1);
+
+        cenario.Controlador.Indicador.QuantidadeProduto1 = null;
+        await fabrica.ComandoFertilCapacidadeDoTanqueAlterado(cenario.Identidade, 200, default);
+        Assert.Equal(200, cenario.Controlador.Indicador.QuantidadeProduto1);
     }
 
     [Fact]

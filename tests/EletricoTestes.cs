@@ -28,6 +28,9 @@ public class EletricoTestes
         await EsperarComando();
         await cenario.Mover();
         Assert.Equal(14.4f, cenario.Rpm(0), 3);
+        await EsperarComando();
+        await cenario.Mover();
+        Assert.Equal(14.4f, cenario.Rpm(1), 3); // the same rpm, at the next command
 
         cenario.Controlador.Secoes[0].Status = false;
         await EsperarComando();
@@ -44,9 +47,9 @@ public class EletricoTestes
         await cenario.Mover();
         await Task.Delay(1050);
         await cenario.Mover(10.8f);
-        // The 2 m of the first fix, counted by the control pass, and the 3 m of the second on the ground.
-        Assert.Equal(0.005 * 6 / 10, indicador.AreaTrabalhada!.Value.Value, 3);
-        Assert.Equal(0.008, indicador.DistanciaTrabalhada!.Value.Value, 3);
+        // The 3 m of the second fix on the ground: the first only sets the start point.
+        Assert.Equal(0.003 * 6 / 10, indicador.AreaTrabalhada!.Value.Value, 4);
+        Assert.Equal(0.003, indicador.DistanciaTrabalhada!.Value.Value, 4);
         Assert.True(indicador.TempoProdutivo!.Value.Value > 0);
         Assert.Equal(indicador.AreaTrabalhada.Value.Value / (indicador.TempoProdutivo.Value.Value / 3600), indicador.Rendimento!.Value, 2);
 
@@ -58,6 +61,18 @@ public class EletricoTestes
         await cenario.Mover(20);
         Assert.True(indicador.TempoEmTranslado!.Value.Value > 0);
         Assert.Equal(10.8f, indicador.VelocidadeMaxima!.Value.Value);
+    }
+
+    [Fact]
+    public async Task Controle_AcimaDoLimiteDeRpm_FicaEm95PorCentoForaDaJanelaDoAlarme()
+    {
+        var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa);
+        cenario.Controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1 = 10;
+
+        await EsperarComando();
+        await cenario.Mover();
+
+        Assert.Equal(9.5f, cenario.Rpm(0), 3);
     }
 
     [Fact]
@@ -119,9 +134,30 @@ public class EletricoTesteDeRpmTestes
         var fabrica = cenario.Host.Fabrica;
 
         Assert.Equal(AlteracaoRealizada.SemMudancas, await fabrica.ComandoControladorRpmTestAlterado(cenario.Identidade, 0, true, 60, new Second(10), EnumProduto.Produto1, default));
+        Assert.Equal(0, cenario.Rpm(0)); // stopped again
 
         Assert.Equal(AlteracaoRealizada.Corretamente, await fabrica.ComandoControladorRpmTestAlterado(cenario.Identidade, 0, true, 60, new Second(11), EnumProduto.Produto1, default));
         Assert.Equal(60, cenario.Controlador.DispositivoControlando.Parametros.RpmLimiteMaximoP1);
         Assert.Equal(0, cenario.Rpm(0)); // stopped at the end
+    }
+}
+
+public class EletricoTanqueTestes
+{
+    [Fact]
+    public async Task Tanque_CadaPassoDescontaSoOProdutoUsadoDesdeOAnterior()
+    {
+        var cenario = await Cenario.Iniciar(IdentidadeTipoControladorFertil.MotorEletricoSemTaxaFixa);
+        await cenario.Host.Fabrica.ComandoFertilCapacidadeDoTanqueAlterado(cenario.Identidade, 1000, default);
+        // The tank is first checked once the 20 s summary interval has passed, by the wall clock.
+        await Task.Delay(20_500);
+
+        await cenario.Relatar(0, voltas: 1000);
+        await Task.Delay(1100);
+        await cenario.Relatar(0, voltas: 1200);
+        await cenario.Mover();
+        await cenario.Mover();
+
+        Assert.Equal(900, cenario.Controlador.Indicador.QuantidadeProduto1); // 200 turns × 0.5, once
     }
 }
