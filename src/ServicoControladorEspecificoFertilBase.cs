@@ -189,8 +189,8 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
     }
 
     /// <summary>
-    /// Only this handler accumulates distance, once per position fix. It is added to the freshly
-    /// loaded copy and then saved.
+    /// Of this class's handlers, only this one accumulates distance, once per position fix. It is
+    /// added to the freshly loaded copy and then saved.
     /// </summary>
     public virtual async Task TrocouPosicao(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> ctrl, CancellationToken cancellationToken)
     {

@@ -384,8 +384,9 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
         }
 
         // Awaited here, so the reply comes only after the wait, the sampling and the parameter
-        // save have finished.
-        await CalculoTempoeRpm(controlador, tempo, sessao, cancellationToken).NoSync();
+        // save have finished. A limit that could not be saved is no change.
+        if (await CalculoTempoeRpm(controlador, tempo, sessao, cancellationToken).NoSync())
+            return AlteracaoRealizada.SemMudancas;
 
         return AlteracaoRealizada.Corretamente;
     }
