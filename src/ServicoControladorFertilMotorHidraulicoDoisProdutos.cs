@@ -51,7 +51,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         private DisposableContainer disposable;
         Position2D? lastPosition;
         UtmZone zone;
-        public ServicoControladorFertilMotorHidraulicoDoisProdutos(Solribex.Framework.Aplicacao.Messaging.Bus bus, ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : base(bus, new(FabricaIdentidadeTipoAplicacao.Fertil, (byte)2), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
+        public ServicoControladorFertilMotorHidraulicoDoisProdutos(Solribex.Framework.Aplicacao.Messaging.Bus bus, ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : base(bus, new(FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.MotorHidraulicoCom2Produtos), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
         {
             this.bus = bus;
             this.servicoControlador = servicoControlador;
@@ -157,14 +157,14 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             {
                 // The section index is not checked, so an index outside the sections throws.
                 var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpm, (uint)quantidadeDeVoltas)), cancellationToken);
-                // A reply of 0 means the motor accepted the command; any other reply returns no
-                // change.
-                if (aviso == 0) return AlteracaoRealizada.Corretamente;
+                // A reply with no warning means the motor accepted the command; any other reply
+                // returns no change.
+                if (aviso == AvisosControladorMotor.Nenhum) return AlteracaoRealizada.Corretamente;
             }
             else if (enumProduto == EnumProduto.Produto2)
             {
                 var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[sessao].ComponenteTeorico2.IdentidadeComponente, new ComandoControladorMotor(rpm, (uint)quantidadeDeVoltas)), cancellationToken);
-                if (aviso == 0) return AlteracaoRealizada.Corretamente;
+                if (aviso == AvisosControladorMotor.Nenhum) return AlteracaoRealizada.Corretamente;
             }
 
             return AlteracaoRealizada.SemMudancas;
@@ -187,7 +187,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     // Each motor gets a test run at the given rpm for 6000 turns; the first
                     // refusal stops the loop and returns with no limit saved.
                     var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpmMaximo, 6000)), cancellationToken);
-                    if (aviso != 0) return AlteracaoRealizada.SemMudancas;
+                    if (aviso != AvisosControladorMotor.Nenhum) return AlteracaoRealizada.SemMudancas;
                 }
 
                 // Gives the motors three seconds to reach speed before their rpm is read.
@@ -221,7 +221,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                 {
                     var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente, new ComandoControladorMotor(rpmMaximo, 6000)), cancellationToken);
-                    if (aviso != 0) return AlteracaoRealizada.SemMudancas;
+                    if (aviso != AvisosControladorMotor.Nenhum) return AlteracaoRealizada.SemMudancas;
                 }
 
                 // Gives the motors three seconds to reach speed before their rpm is read.
@@ -272,7 +272,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 {
                     // The turn count is truncated when cast to uint.
                     var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpmTeste, (uint)voltas.Value)), cancellationToken);
-                    if (aviso == 0) return AlteracaoRealizada.Corretamente;
+                    if (aviso == AvisosControladorMotor.Nenhum) return AlteracaoRealizada.Corretamente;
                 }
             }
             else if (enumProduto == EnumProduto.Produto2)
@@ -280,7 +280,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 if (voltas != null && float.IsFinite(voltas.Value))
                 {
                     var aviso = await Bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico2.IdentidadeComponente, new ComandoControladorMotor(rpmTeste, (uint)voltas.Value)), cancellationToken);
-                    if (aviso == 0) return AlteracaoRealizada.Corretamente;
+                    if (aviso == AvisosControladorMotor.Nenhum) return AlteracaoRealizada.Corretamente;
                 }
             }
             return AlteracaoRealizada.SemMudancas;

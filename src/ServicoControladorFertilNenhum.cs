@@ -56,7 +56,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil,
                 ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil>
             servicoApontamentoAlarmeResumido) : base(bus,
-        new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, (byte) 0),
+        new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, (byte) EnumFertilTipoControlador.Nenhum),
         servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
     {
         this.bus = bus;
@@ -138,8 +138,8 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
             controlador.DispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente,
             new ComandoControladorMotor(rpm, (uint) quantidadeDeVoltas)), cancellationToken);
-        // A zero reply means the motor accepted the command.
-        if (aviso == 0)
+        // A reply with no warning means the motor accepted the command.
+        if (aviso == AvisosControladorMotor.Nenhum)
             return AlteracaoRealizada.Corretamente;
         return AlteracaoRealizada.SemMudancas;
     }
@@ -156,7 +156,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
             var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente,
                 new ComandoControladorMotor(rpmMaximo, (ushort) 6000)), cancellationToken);
-            if (aviso != 0)
+            if (aviso != AvisosControladorMotor.Nenhum)
                 return AlteracaoRealizada.SemMudancas;
         }
 
@@ -215,7 +215,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
             var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente,
                 new ComandoControladorMotor(rpmTeste, (uint) voltas.Value)), cancellationToken);
-            if (aviso == 0)
+            if (aviso == AvisosControladorMotor.Nenhum)
                 return AlteracaoRealizada.Corretamente;
         }
         
