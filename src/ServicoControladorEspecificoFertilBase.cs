@@ -253,7 +253,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
             // value. Callers decide when to pass it.
             if (quantidadeSatelites is not null)
             {
-                await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.PerdaSinalGPS, (float)quantidadeSatelites.Value, (byte)secao, controlador, false, cancellationToken).NoSync();
+                await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.PerdaSinalGPS, quantidadeSatelites.Value, (byte)secao, controlador, false, cancellationToken).NoSync();
             }
                 
             timeSecondAlarme = controlador.StatusPosicao.Horario;
@@ -263,7 +263,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
     /// Summarized alarms for tank level, RPM, depth and speed, at most once per
     /// totalTimeSecondAlarmeResumido seconds of position time.
     /// </summary>
-    protected async Task TaskGerarAlarmeResumido(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, CancellationToken cancellationToken, Mathematics.Model.Dimensions.Speed.KilometrePerHour? velocidadeAtual = null)
+    protected async Task TaskGerarAlarmeResumido(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, CancellationToken cancellationToken, KilometrePerHour? velocidadeAtual = null)
     {
         if (controlador.StatusPosicao.Horario.Subtract(timeSecondAlarmeResumido).TotalSeconds.Value > totalTimeSecondAlarmeResumido)
         {
@@ -347,7 +347,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
             {
                 // Searches up to 5 nearest polygons within 10 m and takes the first one that
                 // actually contains the position.
-                var shapePoligonoObtido = MapaTaxaVariadaObter(controlador.StatusPosicao.Posicao, 5, new Mathematics.Model.Dimensions.Length.Metre(10d));
+                var shapePoligonoObtido = MapaTaxaVariadaObter(controlador.StatusPosicao.Posicao, 5, new Metre(10d));
 
                 // Outside every polygon, the previous target doses are kept rather than reset.
                 if(shapePoligonoObtido is not null)
@@ -460,7 +460,7 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
     /// Returns null when no polygon within quantidadeMaxima neighbours and distanciaMaxima contains
     /// the position.
     /// </summary>
-    protected ShapePoligono? MapaTaxaVariadaObter(Position2D posicao, int quantidadeMaxima, Mathematics.Model.Dimensions.Length.Metre distanciaMaxima)
+    protected ShapePoligono? MapaTaxaVariadaObter(Position2D posicao, int quantidadeMaxima, Metre distanciaMaxima)
         => PolygonosListKdTree
             .NearestNeighbours(in posicao.Value, quantidadeMaxima, distanciaMaxima.Value)
             .Select(x => x.Value)

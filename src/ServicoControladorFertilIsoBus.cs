@@ -69,7 +69,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador,
         ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme,
         ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido)
-        : base(bus, new IdentidadeTipoControlador(Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao.FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.PlacaIsoBus), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
+        : base(bus, new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.PlacaIsoBus), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
     {
         this.bus = bus;
         this.servicoControlador = servicoControlador;
@@ -202,7 +202,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         {
             // Alterar o RPM para teste de acurácia
 
-            var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpmMaximo, (ushort)0x1770)), cancellationToken).NoSync();
+            var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, new ComandoControladorMotor(rpmMaximo, 6000)), cancellationToken).NoSync();
             if (aviso != AvisosControladorMotor.Nenhum) return AlteracaoRealizada.SemMudancas;
         }
 
@@ -571,7 +571,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         var componente = sessao + 52;
         status.RotacoesPorMinuto = rotacoesPorMinuto;
 
-        var comando = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)(byte)componente, status);
+        var comando = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)componente, status);
 
         await bus.Send(comando).NoSync();
         // The delay argument is passed to Task.Delay, which takes milliseconds.
@@ -587,7 +587,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
             var random = new Random();
             int valor = random.Next(8, 16);
 
-            await ServicoApontamentoAlarme.Criar(new IdentidadeAlarme(Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao.FabricaIdentidadeTipoAplicacao.Fertil, (byte)valor),
+            await ServicoApontamentoAlarme.Criar(new IdentidadeAlarme(FabricaIdentidadeTipoAplicacao.Fertil, (byte)valor),
                                                  controlador.StatusPosicao.Velocidade.Value + valor
                                                  , 1, controlador, false, cancellationToken).NoSync();
 
@@ -604,7 +604,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
             var random = new Random();
             int valor = random.Next(1, 8);
 
-            await ServicoApontamentoAlarmeResumido.Criar(new IdentidadeAlarme(Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao.FabricaIdentidadeTipoAplicacao.Fertil, (byte)valor),
+            await ServicoApontamentoAlarmeResumido.Criar(new IdentidadeAlarme(FabricaIdentidadeTipoAplicacao.Fertil, (byte)valor),
                                                          controlador.StatusPosicao.Velocidade.Value + valor
                                                          , controlador, false, cancellationToken).NoSync();
 

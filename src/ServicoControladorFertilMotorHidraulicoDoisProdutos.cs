@@ -44,14 +44,14 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 {
     public class ServicoControladorFertilMotorHidraulicoDoisProdutos : ServicoControladorEspecificoFertilBase
     {
-        private readonly Solribex.Framework.Aplicacao.Messaging.Bus bus;
+        private readonly Bus bus;
         private SolribexEpochDateTime alarmeSimulado = SolribexEpochDateTime.Now;
         private SolribexEpochDateTime alarmeResumidoSimulado = SolribexEpochDateTime.Now;
         private readonly ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador;
         private DisposableContainer disposable;
         Position2D? lastPosition;
         UtmZone zone;
-        public ServicoControladorFertilMotorHidraulicoDoisProdutos(Solribex.Framework.Aplicacao.Messaging.Bus bus, ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : base(bus, new(FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.MotorHidraulicoCom2Produtos), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
+        public ServicoControladorFertilMotorHidraulicoDoisProdutos(Bus bus, ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador, ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme, ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : base(bus, new(FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.MotorHidraulicoCom2Produtos), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
         {
             this.bus = bus;
             this.servicoControlador = servicoControlador;
@@ -294,7 +294,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
             // Speed is converted to metres per second to match the width in metres and the factor
             // 60 in the rpm formula.
-            var velocidade = (float)controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value;
+            var velocidade = controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value;
             // The doses used for this cycle are the ones stored before the command is copied into
             // the sensors below, so a new command dose reaches the motors only on the next call.
             var doseTeoricaP1 = controlador.Sensores.DoseTeoricaUm ?? 0;
@@ -532,7 +532,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         /// <summary>
         /// Método só é usado exclusivamente em simulador.
         /// </summary>
-        private async Task ControladorDeMotorStatusSimulado(Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando.DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMicrosecond = 500)
+        private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMicrosecond = 500)
         {
             var obter = await Bus.Send(new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente, Atualizar: false));
             if (obter.TryGetValue(out var controladorMotor, out _))

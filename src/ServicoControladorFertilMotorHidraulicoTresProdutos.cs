@@ -42,13 +42,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         readonly ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador;
         DisposableContainer disposable;
         private Position2D? lastPosition;
-        private Mathematics.Model.Geographic.UtmZone zone;
+        private UtmZone zone;
 
         public ServicoControladorFertilMotorHidraulicoTresProdutos(Bus bus, 
             ServicoControlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoControlador,
             ServicoApontamentoAlarme<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarme,
             ServicoApontamentoAlarmeResumido<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> servicoApontamentoAlarmeResumido) : 
-            base(bus, new IdentidadeTipoControlador(Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao.FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.MotorHidraulicoCom3Produtos), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
+            base(bus, new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Fertil, (byte)EnumFertilTipoControlador.MotorHidraulicoCom3Produtos), servicoControlador.Repositorio, servicoApontamentoAlarme, servicoApontamentoAlarmeResumido)
         {
             this.bus = bus;
             this.servicoControlador = servicoControlador;
@@ -774,7 +774,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             
             var alterar = new AlterarControladorMotorManual(identidadeDispositivo,
             true,
-            (FabricaIdentidadeComponente.ControladorMotorSimulado)(byte)ident,
+            (FabricaIdentidadeComponente.ControladorMotorSimulado)ident,
             status);
 
             await this.Bus.Send(alterar, default).NoSync();

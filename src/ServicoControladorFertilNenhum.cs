@@ -155,7 +155,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         {
             var aviso = await bus.Send(new AlterarComandoControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente,
-                new ComandoControladorMotor(rpmMaximo, (ushort) 6000)), cancellationToken);
+                new ComandoControladorMotor(rpmMaximo, 6000)), cancellationToken);
             if (aviso != AvisosControladorMotor.Nenhum)
                 return AlteracaoRealizada.SemMudancas;
         }
@@ -641,10 +641,9 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
     {
         var sessaoDeComponente = sessao + 52;
         status.RotacoesPorMinuto = rotacoesPorMinuto;
-        // The section index, shifted by 52, is cast to a byte to select the simulated motor
-        // component.
+        // The section index, shifted by 52, selects the simulated motor component.
         var alterar = new AlterarControladorMotorManual(identidadeDispositivo, true,
-            (FabricaIdentidadeComponente.ControladorMotorSimulado) (byte) sessaoDeComponente, status);
+            (FabricaIdentidadeComponente.ControladorMotorSimulado) sessaoDeComponente, status);
 
         await bus.Send(alterar);
 
