@@ -269,13 +269,11 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
         {
 
             float cap = 0f;
-            float capacidadeTanque = 0f;
 
-            // Only the tank P1 assignment is guarded by the if. Remaining = capacity - loaded
-            // quantity, for example 100 - 95 = 5.
+            // Remaining = capacity - loaded quantity, for example 100 - 95 = 5.
             if (controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.HasValue)
-            cap = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value;
-            capacidadeTanque = (cap) - (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ?? 0);
+                cap = controlador.DispositivoControlando.Parametros.CapacidadeDoTanqueP1.Value.Value;
+            float capacidadeTanque = cap - (controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProduto1 ?? 0);
             
             // The threshold is 10% of capacity, for example 10 for a tank of 100. This reads
             // CapacidadeDoTanqueP1 with .Value, so it relies on the default set in Inicializado.

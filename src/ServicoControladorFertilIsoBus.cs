@@ -351,7 +351,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
                 // (speed m/s × width × 60). Example: 2.4 rpm, calibration 0.5, 2 m/s, width 0.5 →
                 // 2.4·0.5·10000 / (2·0.5·60) = 200. The zero-speed check above keeps the divisor
                 // from being zero.
-                controlador.Sensores.DoseRealUm = ((notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000) / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60));
+                controlador.Sensores.DoseRealUm = ((notification.StatusControladorMotor.RotacoesPorMinuto * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm * 10000) / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60));
                 // Dose error as a percentage of the target: with real 210 and target 200 it is
                 // (210 − 200) / 200 × 100 = 5.
                 controlador.Sensores.ErroDaDoseUm = ((controlador.Sensores.DoseRealUm - controlador.Sensores.DoseTeoricaUm) / controlador.Sensores.DoseTeoricaUm) * 100;
@@ -539,7 +539,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         var consultaTrabalho = new ObterInformacaoTrabalho<InformacaoShapePoligono>(identidade.IdentidadeDispositivo, info);
 
         var resultadoTrabalho = await bus.Send(consultaTrabalho, cancellationToken).NoSync();
-        if (!resultadoTrabalho.TryGetValue(out var informacaoTrabalhoObtida, out var consultaTrabalhoBiz)) return;
+        if (!resultadoTrabalho.TryGetValue(out var informacaoTrabalhoObtida, out _)) return;
 
         // Falls back to the instance passed in when no for-saving copy exists.
         controlador = await servicoControlador.Repositorio.ObterParaSalvar(identidade, cancellationToken).NoSync() ?? controlador;

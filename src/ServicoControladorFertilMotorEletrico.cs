@@ -610,7 +610,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                 if (controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != null)
                 {
                     rpmTeorico = rpmTeoricoSecoes[i] = rpm;
-                    var resp = await bus.Send(new AlterarComandoControladorMotorEletrico(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente,
+                    await bus.Send(new AlterarComandoControladorMotorEletrico(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente,
                                                                                          new(rpm)), cancellationToken).NoSync();
                 }
             }
@@ -715,7 +715,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                                                                               new(-1)), cancellationToken).NoSync();
         if (aviso == Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorEletrico.Dados.AvisosControladorMotorEletrico.TODOSOSAVISOSDEUSUARIO)
         {
-            var aviso2 = await bus.Send(new AlterarComandoControladorMotorEletrico(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente,
+            await bus.Send(new AlterarComandoControladorMotorEletrico(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente,
                                                                                    new(0)), cancellationToken).NoSync();
         }
     }
@@ -800,7 +800,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
                     }
                     if (configurarMotor == true)
                     {
-                        var alterar = await bus.Send(new ConfigurarControladorMotorEletrico(Identidade.IdentidadeDispositivo, item.ComponenteTeorico0.IdentidadeComponente,
+                        await bus.Send(new ConfigurarControladorMotorEletrico(Identidade.IdentidadeDispositivo, item.ComponenteTeorico0.IdentidadeComponente,
                                                      controladorMotor.Configuracao)).WithSync();
                     }
                 }

@@ -112,19 +112,15 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
         if (aggregate.Zona != null && this.zone != aggregate.Zona)
             this.zone = aggregate.Zona;
 
-        var skipLast = false;
-
         if (aggregate.Status)
         {
-            if (lastPosition.HasValue && !skipLast)
+            if (lastPosition.HasValue)
             {
                 var indicador = aggregate.SessaoDeTrabalho.ValorIndicador;
 
                 // A null distance is seeded with zero first, because adding to a null nullable
                 // stays null and the running total would never start.
-                Kilometre? distanciaTrabalhada = indicador.DistanciaTrabalhada ?? Kilometre.Zero;
-
-                indicador.DistanciaTrabalhada = distanciaTrabalhada;
+                indicador.DistanciaTrabalhada ??= Kilometre.Zero;
 
                 // Both fixes are projected to UTM metres before measuring. The result is divided
                 // by 1000 to turn metres into kilometres.

@@ -261,10 +261,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             var controlador = await servicoControlador.Repositorio.Restaurar(Identidade, cancellationToken);
             if (controlador == null) return new ControladorDesligado(Identidade);
 
-            var soma = peso;
             // Turns = entered quantity / device calibration of the product; e.g. 10 / 0.5 = 20
             // turns. A null or zero calibration sends nothing.
-            var voltas = soma / (enumProduto == EnumProduto.Produto2 ? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
+            var voltas = peso / (enumProduto == EnumProduto.Produto2 ? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois : controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm);
 
             if (enumProduto == EnumProduto.Produto1)
             {
@@ -385,7 +384,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     // Real dose is the inverse of the rpm formula: rpm × calibration × 10000 /
                     // (speed m/s × total width m × 60). Example: 14.4 rpm, calibration 0.5, 2 m/s,
                     // 3 m gives 14.4×0.5×10000/(2×3×60) = 200.
-                    controlador.Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
                     // Error is a percentage of the theoretical dose: 210 real against 200
                     // theoretical gives +5.
                     controlador.Sensores.ErroDaDoseUm = ((controlador.Sensores.DoseRealUm - controlador.Sensores.DoseTeoricaUm) / controlador.Sensores.DoseTeoricaUm) * 100;
@@ -442,7 +441,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 controlador.Sensores.DoseRealDois = 0;
                 if (controlador.StatusPosicao.Velocidade != KilometrePerHour.Zero)
                 {
-                    controlador.Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
                     controlador.Sensores.ErroDaDoseDois = ((controlador.Sensores.DoseRealDois - controlador.Sensores.DoseTeoricaDois) / controlador.Sensores.DoseTeoricaDois) * 100;
                 }
 
@@ -586,11 +585,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         {
             if (PolygonosListKdTree != null && comando is not null)
             {
-                var KdTree = PolygonosListKdTree;
-
                 // Only the 5 polygons nearest the position in UTM metres are tested, so a
                 // containing polygon outside those five is not found.
-                var neighbours = KdTree.NearestNeighbours(zone.ConvertGeoToUtm(posicao).ToMetrePoint(), 5).ToList();
+                var neighbours = PolygonosListKdTree.NearestNeighbours(zone.ConvertGeoToUtm(posicao).ToMetrePoint(), 5).ToList();
                 if (neighbours.Count > 0)
                 {
                     foreach (var item in neighbours)

@@ -228,7 +228,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
                         var valorRpm = await this.Bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, false, false), cancellationToken).NoSync();
-                        if (valorRpm.TryGetValue(out var controladorMotor, out var avisos))
+                        if (valorRpm.TryGetValue(out var controladorMotor, out _))
                         {
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
@@ -246,7 +246,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
                         var valorRpm = await this.Bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente, false, false), cancellationToken).NoSync();
-                        if (valorRpm.TryGetValue(out var controladorMotor, out var avisos))
+                        if (valorRpm.TryGetValue(out var controladorMotor, out _))
                         {
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
@@ -264,7 +264,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
                         var valorRpm = await this.Bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico4.IdentidadeComponente, false, false), cancellationToken).NoSync();
-                        if (valorRpm.TryGetValue(out var controladorMotor, out var avisos))
+                        if (valorRpm.TryGetValue(out var controladorMotor, out _))
                         {
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
@@ -282,7 +282,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
                         var valorRpm = await this.Bus.Send(new ObterControladorMotor(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, false, false), cancellationToken).NoSync();
-                        if (valorRpm.TryGetValue(out var controladorMotor, out var avisos))
+                        if (valorRpm.TryGetValue(out var controladorMotor, out _))
                         {
                             float rpmAtual = controladorMotor.Status.RotacoesPorMinuto;
 
@@ -302,21 +302,21 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                 {
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
-                        var aviso = await ComandoParaMotorTempo(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, 0, cancellationToken, 0).NoSync();
+                        await ComandoParaMotorTempo(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, 0, cancellationToken, 0).NoSync();
                     }
                 }
                 else if (enumProduto == EnumProduto.Produto2)
                 {
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
-                        var aviso = await ComandoParaMotorTempo(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente, 0, cancellationToken, 0).NoSync();
+                        await ComandoParaMotorTempo(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico2.IdentidadeComponente, 0, cancellationToken, 0).NoSync();
                     }
                 }
                 else if (enumProduto == EnumProduto.Produto3)
                 {
                     for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
                     {
-                        var aviso = await ComandoParaMotorTempo(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico4.IdentidadeComponente, 0, cancellationToken, 0).NoSync();
+                        await ComandoParaMotorTempo(controlador.DispositivoControlando.Identidade.IdentidadeDispositivo, controlador.DispositivoControlando.Secoes[i].ComponenteTeorico4.IdentidadeComponente, 0, cancellationToken, 0).NoSync();
                     }
                 }
             }
@@ -564,17 +564,17 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             {
                 if (produto == 1)
                 {
-                    controlador.Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.DoseRealUm = notification.StatusControladorMotor.RotacoesPorMinuto * controlador.DispositivoControlando.Parametros.CalibracaoProdutoUm * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
                     controlador.Sensores.ErroDaDoseUm = (controlador.Sensores.DoseRealUm - controlador.Sensores.DoseTeoricaUm) / controlador.Sensores.DoseTeoricaUm * 100;
                 }
                 else if (produto == 2)
                 {
-                    controlador.Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.DoseRealDois = notification.StatusControladorMotor.RotacoesPorMinuto * controlador.DispositivoControlando.Parametros.CalibracaoProdutoDois * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
                     controlador.Sensores.ErroDaDoseDois = (controlador.Sensores.DoseRealDois - controlador.Sensores.DoseTeoricaDois) / controlador.Sensores.DoseTeoricaDois * 100;
                 }
                 else if (produto == 3)
                 {
-                    controlador.Sensores.DoseRealTres = notification.StatusControladorMotor.RotacoesPorMinuto * (controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres ?? controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres) * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
+                    controlador.Sensores.DoseRealTres = notification.StatusControladorMotor.RotacoesPorMinuto * controlador.DispositivoControlando.Parametros.CalibracaoProdutoTres * 10000 / (controlador.StatusPosicao.Velocidade.ToMetrePerSecond().Value * (float)controlador.Largura.Value * 60);
                     controlador.Sensores.ErroDaDoseTres = (controlador.Sensores.DoseRealTres - controlador.Sensores.DoseTeoricaTres) / controlador.Sensores.DoseTeoricaTres * 100;
                 }
             }
@@ -693,11 +693,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
         private async Task<AvisosControladorMotor> ComandoParaMotorTempo(IdentidadeDispositivo identidadeDispositivo, IdentidadeComponente identidadeComponente, float rpmMaximo, CancellationToken cancellationToken, uint tempo = 6000)
         {
-            AvisosControladorMotor aviso = await this.Bus.Send(new AlterarComandoControladorMotor(identidadeDispositivo,
+            return await this.Bus.Send(new AlterarComandoControladorMotor(identidadeDispositivo,
                                identidadeComponente,
                                new ComandoControladorMotor(rpmMaximo, tempo)), cancellationToken).NoSync();
-
-            return aviso;
         }
 
         private async Task EventoStatusSensorProfundidadeAlterado(StatusSensorProfundidadeAlterado notification, CancellationToken cancellationToken)
@@ -756,7 +754,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         {
             Result<ControladorMotor, AvisosControladorMotor> obter = await this.Bus.Send(new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente, false, false), default).NoSync();
 
-            if (obter.TryGetValue(out var controladorMotor, out var @out))
+            if (obter.TryGetValue(out var controladorMotor, out _))
             {
                 await AlterarStatusControladorMotor(rpm,
                     dispositivoControlando.Identidade.IdentidadeDispositivo,
