@@ -462,5 +462,5 @@ public abstract class ServicoControladorEspecificoFertilBase : ServicoControlado
         => PolygonosListKdTree
             .NearestNeighbours(in posicao.Value, quantidadeMaxima, distanciaMaxima.Value)
             .Select(x => x.Value)
-            .FirstOrDefault(by => by.Poligono.IsAt(posicao));
+            .FirstOrDefault(poligono => poligono.Poligono.IsAt(posicao));
 }

@@ -557,15 +557,15 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
     }
 
-    private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMicrosecond = 500)
+    private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMillisecond = 500)
     {
         var obter = await bus.Send(new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente, false, false)).NoSync();
         if (obter.TryGetValue(out ControladorMotor? controladorMotor, out _))
-            await TaskAlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo, controladorMotor.Status, sessao, delayMicrosecond).NoSync();
+            await TaskAlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo, controladorMotor.Status, sessao, delayMillisecond).NoSync();
     }
 
     private async Task TaskAlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo
-        , StatusControladorMotor status, int sessao, int delayMicrosecond = 500)
+        , StatusControladorMotor status, int sessao, int delayMillisecond = 500)
     {
         // The simulated motor component id is the section index offset by 52.
         var componente = sessao + 52;
@@ -575,7 +575,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
 
         await bus.Send(comando).NoSync();
         // The delay argument is passed to Task.Delay, which takes milliseconds.
-        await Task.Delay(delayMicrosecond).NoSync();
+        await Task.Delay(delayMillisecond).NoSync();
     }
 
     private async Task TaskGerarAlarmeSimulado(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, CancellationToken cancellationToken)

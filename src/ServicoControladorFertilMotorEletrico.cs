@@ -72,7 +72,7 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
     int timeSecondAlarmeVelocidadeMaxima = (int)(Environment.TickCount64 / 1000);
     int timeSecondAlarmeVelocidadeMinima = (int)(Environment.TickCount64 / 1000);
     int timeSecondAlarmeEsteiraParada = (int)(Environment.TickCount64 / 1000);
-    int timeSecondAlarmeBombinaMotorDesconectado = (int)(Environment.TickCount64 / 1000);
+    int timeSecondAlarmeBobinaMotorDesconectado = (int)(Environment.TickCount64 / 1000);
 
     int timeNow = (int)(Environment.TickCount64 / 1000);
     /// <summary>
@@ -135,9 +135,9 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             // division below.
             if (ctrl.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente != null)
             {
-                ObterControladorMotorEletrico controlarMotor = new(Identidade.IdentidadeDispositivo, ctrl.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, false, false);
-                var aas = await bus.Send(controlarMotor, cancellationToken);
-                if (aas.TryGetValue(out var controladorMotorEletrico, out var _))
+                ObterControladorMotorEletrico obterMotor = new(Identidade.IdentidadeDispositivo, ctrl.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente, false, false);
+                var resultado = await bus.Send(obterMotor, cancellationToken);
+                if (resultado.TryGetValue(out var controladorMotorEletrico, out var _))
                 {
                     potenciaMax += controladorMotorEletrico.Configuracao.PotenciaMaxima.Value;
                     potenciaMin += controladorMotorEletrico.Configuracao.PotenciaMinima.Value;
@@ -899,13 +899,13 @@ public class ServicoControladorFertilMotorEletrico : ServicoControladorEspecific
             }
         }
 
-        if (timeNewAlarme - timeSecondAlarmeBombinaMotorDesconectado >= totalTimeSecondAlarmeResumido)
+        if (timeNewAlarme - timeSecondAlarmeBobinaMotorDesconectado >= totalTimeSecondAlarmeResumido)
         {
             // Power within 2 of the average maximum while there is no current and no rotation.
             if (notification.StatusControladorMotorEletrico.StatusSaidaTransistor.Ampere < 1 && notification.StatusControladorMotorEletrico.RotacoesPorMinuto < 1 && notification.StatusControladorMotorEletrico.StatusSaidaTransistor.Potencia.ApproximatelyEquals(potenciaMax, 2))
             {
                 await ServicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmeFertil.BobinaMotorDesconectado, notification.StatusControladorMotorEletrico.RotacoesPorMinuto, 0, controlador, false, cancellationToken).NoSync();
-                timeSecondAlarmeBombinaMotorDesconectado = timeNewAlarme;
+                timeSecondAlarmeBobinaMotorDesconectado = timeNewAlarme;
             }
         }
 

@@ -124,9 +124,9 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
                 // Both fixes are projected to UTM metres before measuring. The result is divided
                 // by 1000 to turn metres into kilometres.
-                var calculatdLastPoint = lastPosition.Value.ToUtm().ToMetrePoint();
-                var calculatdCurrentPoint = aggregate.StatusPosicao.Posicao.ToUtm().ToMetrePoint();
-                var calculatedDistance = calculatdLastPoint.Distance(calculatdCurrentPoint);
+                var calculatedLastPoint = lastPosition.Value.ToUtm().ToMetrePoint();
+                var calculatedCurrentPoint = aggregate.StatusPosicao.Posicao.ToUtm().ToMetrePoint();
+                var calculatedDistance = calculatedLastPoint.Distance(calculatedCurrentPoint);
                 indicador.DistanciaTrabalhada += new Kilometre(calculatedDistance / 1000);
             }
 
@@ -730,17 +730,17 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
         }
     }
 
-    private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMicrosecond = 500)
+    private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMillisecond = 500)
     {
         var obter = await bus.Send(new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente!, false, false), CancellationToken.None).NoSync();
 
         if (obter.TryGetValue(out var controladorMotor, out _))
         {
-            await TaskAlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo, controladorMotor!.Status, sessao, delayMicrosecond).NoSync();
+            await TaskAlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo, controladorMotor!.Status, sessao, delayMillisecond).NoSync();
         }
     }
 
-    private async Task TaskAlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo, StatusControladorMotor status, int sessao, int delayMicrosecond = 500)
+    private async Task TaskAlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo, StatusControladorMotor status, int sessao, int delayMillisecond = 500)
     {
         // The section index is offset to pick the simulated motor component, so section 0 maps to
         // 52.
@@ -753,7 +753,7 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
         await bus.Send(manual).NoSync();
 
         // Task.Delay takes milliseconds, so the default waits half a second.
-        await Task.Delay(delayMicrosecond).NoSync();
+        await Task.Delay(delayMillisecond).NoSync();
     }
     #endregion
     /// <summary>

@@ -96,36 +96,36 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             if (Identidade != ctrl.DispositivoControlando.Identidade) return;
             await base.TrocouPosicao(ctrl, cancellationToken);
 
-            var servico = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken);
-            if (servico == null) return;
+            var controlador = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken);
+            if (controlador == null) return;
             // condição identifica o zone atual, caso seja diferente do atual, ele atribui o novo zone
-            if (servico.Zona is not null && zone != servico.Zona) zone = servico.Zona;
+            if (controlador.Zona is not null && zone != controlador.Zona) zone = controlador.Zona;
 
             // Distance is accumulated only when this flag is true; as written it is always false.
             var trocaCalibre = false;
 
             // aplicado somente em serviços que utilizam GPS
-            if (servico.Status)
+            if (controlador.Status)
             {
                 if (lastPosition.HasValue && trocaCalibre)
                 {
-                    if (servico.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada is null)
+                    if (controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada is null)
                     {
-                        servico.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = Kilometre.Zero;
+                        controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = Kilometre.Zero;
                     }
 
                     // Distance is in metres between the two UTM points and is added as kilometres.
-                    var distancia = lastPosition.Value.ToUtm().ToMetrePoint().Distance(servico.StatusPosicao.Posicao.ToUtm().ToMetrePoint());
-                    servico.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada += new Kilometre(distancia / 1000);
+                    var distancia = lastPosition.Value.ToUtm().ToMetrePoint().Distance(controlador.StatusPosicao.Posicao.ToUtm().ToMetrePoint());
+                    controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada += new Kilometre(distancia / 1000);
                 }
-                // The last position is stored only while the service status is on, so distance
+                // The last position is stored only while the controller status is on, so distance
                 // restarts from the first position after it turns back on.
-                lastPosition = servico.StatusPosicao.Posicao;
+                lastPosition = controlador.StatusPosicao.Posicao;
             }
             // The motor speeds are recalculated before saving, so the saved controller holds the
             // new theoretical doses.
-            await Controlando(servico, cancellationToken);
-            await servicoControlador.Repositorio.Salvar(servico, cancellationToken);
+            await Controlando(controlador, cancellationToken);
+            await servicoControlador.Repositorio.Salvar(controlador, cancellationToken);
         }
 
         public override async Task TrocouStatus(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> ctrl, LocalControlador secao, CancellationToken cancellationToken)
@@ -531,27 +531,27 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         /// <summary>
         /// Método só é usado exclusivamente em simulador.
         /// </summary>
-        private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMicrosecond = 500)
+        private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMillisecond = 500)
         {
             var obter = await Bus.Send(new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente, Atualizar: false));
             if (obter.TryGetValue(out var controladorMotor, out _))
             {
-                await AlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo, controladorMotor.Status, sessao, delayMicrosecond);
+                await AlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo, controladorMotor.Status, sessao, delayMillisecond);
             }
 
         }
         /// <summary>
         /// Método só é usado exclusivamente em simulador.
         /// </summary>
-        private async Task AlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo, StatusControladorMotor status, int sessao, int delayMicrosecond = 500)
+        private async Task AlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo, StatusControladorMotor status, int sessao, int delayMillisecond = 500)
         {
             status.RotacoesPorMinuto = rotacoesPorMinuto;
             // The simulated component is chosen by offsetting the section index by 52.
-            int valorSensor = sessao + 52;
-            var alterarStatus = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)valorSensor, status);
+            int componente = sessao + 52;
+            var alterarStatus = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)componente, status);
             await Bus.Send(alterarStatus).NoSync(); 
             // Task.Delay takes milliseconds, so the default 500 is a half-second pause.
-            await Task.Delay(delayMicrosecond).NoSync();
+            await Task.Delay(delayMillisecond).NoSync();
         }
         private async Task GerarAlarmeSimulado(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> controlador, CancellationToken cancellationToken)
         {

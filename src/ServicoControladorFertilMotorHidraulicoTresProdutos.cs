@@ -691,11 +691,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             }
         }
 
-        private async Task<AvisosControladorMotor> ComandoParaMotorTempo(IdentidadeDispositivo identidadeDispositivo, IdentidadeComponente identidadeComponente, float rpmMaximo, CancellationToken cancellationToken, uint tempo = 6000)
+        private async Task<AvisosControladorMotor> ComandoParaMotorTempo(IdentidadeDispositivo identidadeDispositivo, IdentidadeComponente identidadeComponente, float rpmMaximo, CancellationToken cancellationToken, uint quantidadeDeVoltas = 6000)
         {
             return await this.Bus.Send(new AlterarComandoControladorMotor(identidadeDispositivo,
                                identidadeComponente,
-                               new ComandoControladorMotor(rpmMaximo, tempo)), cancellationToken).NoSync();
+                               new ComandoControladorMotor(rpmMaximo, quantidadeDeVoltas)), cancellationToken).NoSync();
         }
 
         private async Task EventoStatusSensorProfundidadeAlterado(StatusSensorProfundidadeAlterado notification, CancellationToken cancellationToken)
@@ -750,7 +750,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
         #endregion Eventos
 
 #if DEBUG
-        private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMicrosecond = 500)
+        private async Task ControladorDeMotorStatusSimulado(DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao, int delayMillisecond = 500)
         {
             Result<ControladorMotor, AvisosControladorMotor> obter = await this.Bus.Send(new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo, dispositivoControlando.Secoes[sessao].ComponenteTeorico0.IdentidadeComponente, false, false), default).NoSync();
 
@@ -760,11 +760,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
                     dispositivoControlando.Identidade.IdentidadeDispositivo,
                     controladorMotor.Status,
                     sessao,
-                    delayMicrosecond).NoSync();
+                    delayMillisecond).NoSync();
             }
         }
 
-        private async Task AlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo, StatusControladorMotor status, int sessao, int delayMicrosecond = 500)
+        private async Task AlterarStatusControladorMotor(float rotacoesPorMinuto, IdentidadeDispositivo identidadeDispositivo, StatusControladorMotor status, int sessao, int delayMillisecond = 500)
         {
             int ident = sessao + 52;
 
@@ -777,7 +777,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
 
             await this.Bus.Send(alterar, default).NoSync();
 
-            await Task.Delay(delayMicrosecond).NoSync();
+            await Task.Delay(delayMillisecond).NoSync();
         }
 #endif
     }

@@ -622,7 +622,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
 
     private async Task ControladorDeMotorStatusSimulado(
         DispositivoControlando<ParametroTipoAplicacaoFertil> dispositivoControlando, float rpm, int sessao,
-        int delayMicrosecond = 500)
+        int delayMillisecond = 500)
     {
         var obter = await bus.Send(
             new ObterControladorMotor(dispositivoControlando.Identidade.IdentidadeDispositivo,
@@ -630,14 +630,14 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
 
         if (obter.TryGetValue(out var controladorMotor, out _))
             await TaskAlterarStatusControladorMotor(rpm, dispositivoControlando.Identidade.IdentidadeDispositivo,
-                controladorMotor.Status, sessao, delayMicrosecond);
+                controladorMotor.Status, sessao, delayMillisecond);
     }
     
 
     private async Task TaskAlterarStatusControladorMotor(float rotacoesPorMinuto,
         Dominio.Mensagens.ModuloCapacidade.Dados.IdentidadeDispositivo
             identidadeDispositivo, StatusControladorMotor status,
-        int sessao, int delayMicrosecond = 500)
+        int sessao, int delayMillisecond = 500)
     {
         var sessaoDeComponente = sessao + 52;
         status.RotacoesPorMinuto = rotacoesPorMinuto;
@@ -648,7 +648,7 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
         await bus.Send(alterar);
 
 
-        await Task.Delay(delayMicrosecond);
+        await Task.Delay(delayMillisecond);
     }
 
     private async Task TaskGerarAlarmeSimulado(
