@@ -124,24 +124,24 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         // Position changes for other controlled devices are ignored.
         if (Identidade != ctrl.DispositivoControlando.Identidade) return;
 
-        var ctrltemp = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken).NoSync();
+        var controlador = await servicoControlador.Repositorio.ObterParaSalvar(Identidade, cancellationToken).NoSync();
 
-        if (ctrltemp == null) return;
+        if (controlador == null) return;
 
-        if (ctrltemp.Zona != null && zone != ctrltemp.Zona)
+        if (controlador.Zona != null && zone != controlador.Zona)
         {
-            zone = ctrltemp.Zona;
+            zone = controlador.Zona;
         }
         var comparaDose1 = false;
 
-        if (ctrltemp.Status)
+        if (controlador.Status)
         {
             // comparaDose1 is always false just above, so this distance accumulation never runs;
             // the position is still recorded whenever the controller is on.
             if (lastPosition.HasValue && comparaDose1)
             {
                 // Calculo Indicador
-                var indicadorFertil = ctrltemp.SessaoDeTrabalho.ValorIndicador;
+                var indicadorFertil = controlador.SessaoDeTrabalho.ValorIndicador;
 
                 var distanciaTrabalhada = indicadorFertil.DistanciaTrabalhada;
 
@@ -155,23 +155,23 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
 
                 // Distance between consecutive fixes in metres from UTM coordinates, added as
                 // kilometres: 250 m adds 0.25 km.
-                var distanciaDoTrabalho = lastPosition.Value.ToUtm().ToMetrePoint().Distance(ctrltemp.StatusPosicao.Posicao.ToUtm().ToMetrePoint());
+                var distanciaDoTrabalho = lastPosition.Value.ToUtm().ToMetrePoint().Distance(controlador.StatusPosicao.Posicao.ToUtm().ToMetrePoint());
 
-                var distancia = ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada;
+                var distancia = controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada;
 
-                ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = distancia.Value + new Kilometre(distanciaDoTrabalho / 1000);
+                controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = distancia.Value + new Kilometre(distanciaDoTrabalho / 1000);
             }
 
             // The step of this fix is worked distance while the controller is active.
-            ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = ctrltemp.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + ctrltemp.StatusPosicao.Distancia.ToKilometre();
+            controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada = controlador.SessaoDeTrabalho.ValorIndicador.DistanciaTrabalhada.Value + controlador.StatusPosicao.Distancia.ToKilometre();
 
-            lastPosition = ctrltemp.StatusPosicao.Posicao;
+            lastPosition = controlador.StatusPosicao.Posicao;
         }
 
 
         // Motor speeds are recomputed on the copy loaded for saving, and that copy is then saved.
-        await Controlando(ctrltemp, cancellationToken).NoSync();
-        await servicoControlador.Repositorio.Salvar(ctrltemp, cancellationToken).NoSync();
+        await Controlando(controlador, cancellationToken).NoSync();
+        await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
     }
 
     public override async Task TrocouStatus(Controlador<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil, ComandoFertil> ctrl, Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico.LocalControlador secao, CancellationToken cancellationToken)
