@@ -571,7 +571,7 @@ public class ServicoControladorFertilIsoBus : ServicoControladorEspecificoFertil
         var componente = sessao + 52;
         status.RotacoesPorMinuto = rotacoesPorMinuto;
 
-        var comando = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)componente, status);
+        var comando = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)(byte)componente, status);
 
         await bus.Send(comando).NoSync();
         // The delay argument is passed to Task.Delay, which takes milliseconds.

@@ -748,7 +748,7 @@ public class ServicoControladorFertilMotorHidraulico : ServicoControladorEspecif
 
         status.RotacoesPorMinuto = rotacoesPorMinuto;
 
-        var manual = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)valorId, status);
+        var manual = new AlterarControladorMotorManual(identidadeDispositivo, true, (FabricaIdentidadeComponente.ControladorMotorSimulado)(byte)valorId, status);
 
         await bus.Send(manual).NoSync();
 

@@ -772,7 +772,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Fertil
             
             var alterar = new AlterarControladorMotorManual(identidadeDispositivo,
             true,
-            (FabricaIdentidadeComponente.ControladorMotorSimulado)ident,
+            (FabricaIdentidadeComponente.ControladorMotorSimulado)(byte)ident,
             status);
 
             await this.Bus.Send(alterar, default).NoSync();

@@ -641,9 +641,10 @@ public class ServicoControladorFertilNenhum : ServicoControladorEspecificoFertil
     {
         var sessaoDeComponente = sessao + 52;
         status.RotacoesPorMinuto = rotacoesPorMinuto;
-        // The section index, shifted by 52, selects the simulated motor component.
+        // The section index, shifted by 52, is cast to a byte to select the simulated motor
+        // component.
         var alterar = new AlterarControladorMotorManual(identidadeDispositivo, true,
-            (FabricaIdentidadeComponente.ControladorMotorSimulado) sessaoDeComponente, status);
+            (FabricaIdentidadeComponente.ControladorMotorSimulado) (byte) sessaoDeComponente, status);
 
         await bus.Send(alterar);
 
